@@ -146,12 +146,12 @@ namespace Beldetro.Client {
             opening = true;
             try {
                 if (!Attached) {
-                    Client = new ClientWindow(mainBusiness.BusinessOrigin, Path.Combine(mainBusiness.ProfileFolder, "WebView2"), embedded: true);
+                    Client = new ClientWindow(mainBusiness.BusinessOrigin, Path.Combine(mainBusiness.ProfileFolder, "WebView2"), isPopup: true);
                     Client.EmbedForLive(content);
                     var embedded = Client;
                     // Reuses the main browser's environment. Availability can change during this
                     // await, hence the checks that follow.
-                    await embedded.Initialize(mainBusiness.Browser.CoreWebView2.Environment, promptForUpdate: false);
+                    await embedded.Initialize(mainBusiness.Browser.CoreWebView2.Environment, navigate: false);
                     if (!available || !owner.LiveAllowed || embedded.IsDisposed || Client != embedded || !embedded.Ready) return false;
                     // The owner's ObserveAccess receives every response the embedded page gets.
                     embedded.Browser.CoreWebView2.WebResourceResponseReceived += owner.ObserveAccess;

@@ -2,7 +2,7 @@
  * Keeps refund snapshots on disk as one JSON file per event and uploads them oldest first,
  * deleting each file only after the server echoes back its event id. The time of the next hourly
  * refund cycle is saved beside the queue, so it survives a restart, and CollectorSchedule compares
- * it with the clock. The remaining helpers size and center the main window within the work area,
+ * it with the clock. Program starts the client. The remaining helpers size and center the main window within the work area,
  * pick the window state to restore after minimizing, decide from a user dictionary whether the
  * live module opens, and choose a landing page for single-department users.
  */
@@ -25,6 +25,23 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace Beldetro.Client
 {
+    internal static class Program
+    {
+        /// <summary>
+        /// An installer that hands over to this version passes "/handoff &lt;token&gt;"; the business
+        /// origin comes from the config file's appSettings BusinessOrigin, else Policy.Origin.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            int handoff = Array.IndexOf(args, "/handoff");
+            if (handoff >= 0 && handoff + 1 < args.Length) LiveWindow.UpdateToken = args[handoff + 1];
+            string origin = System.Configuration.ConfigurationManager.AppSettings["BusinessOrigin"];
+            Application.Run(new LiveWindow(string.IsNullOrEmpty(origin) ? Policy.Origin : origin.TrimEnd('/')));
+        }
+    }
     internal sealed class FinancialRefreshQueue
     {
         private readonly string root;

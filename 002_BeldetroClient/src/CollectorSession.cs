@@ -150,6 +150,10 @@ namespace Beldetro.Client
                 Error = discarded ? "部分历史记录超过 8 天，已保留本机，请联系管理员核对。" : "";
             } catch (Exception ex) { Error = ex is InvalidOperationException ? ex.Message : "上传暂未成功，记录保留本机，恢复网络后重试。"; } finally { uploading = false; }
         }
+        /// <summary>
+        /// Uploads what is queued and hands back the latest server receipt.
+        /// </summary>
+        internal async Task<object> Publish() { await Flush(); return Receipt; }
         private Task<Dictionary<string, object>> PostComments(object body) { return Post("comments", body, Convert.ToString(config["token"])); }
         private Task<Dictionary<string, object>> PostFinance(object body) { return Post("financial-refresh", body, Convert.ToString(config["token"])); }
         internal async Task FlushComments() { if (Bound) await Comments.Flush(PostComments); }

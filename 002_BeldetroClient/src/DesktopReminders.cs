@@ -75,20 +75,15 @@ internal sealed class DesktopReminders : IDisposable {
  /// One route outside this allow-list makes Inbox reject the whole response.
  /// </summary>
  static string Route(Dictionary<string,object> item){string v=Text(item,"route");if(!Regex.IsMatch(v,@"^(?:/production\.html(?:\?mobile_pending=1)?|/departments\.html|/modern\.html#[a-z-]+|/modern\.html\?notice=[A-Za-z0-9%_:.+-]+&notice_user=[0-9]+)$"))throw new InvalidDataException("提醒链接无效");return v;}
- /// <summary>
- /// Returns "" when the browser is not ready or not on the business origin; the cookie lookup gives
- /// up after four seconds.
- /// </summary>
- async Task<string> SessionCookie(){if(!business.Ready||!Policy.IsBusiness(business.Browser.CoreWebView2.Source,business.BusinessOrigin))return "";var pending=business.Browser.CoreWebView2.CookieManager.GetCookiesAsync(business.BusinessOrigin+"/api/mobile/action-items");if(await Task.WhenAny(pending,Task.Delay(4000))!=pending)throw new TimeoutException();var cookies=await pending;var cookie=cookies.FirstOrDefault(c=>c.Name=="live_attr_session");return cookie==null?"":cookie.Value;}
  async Task<Dictionary<string,object>> Inbox(){
-  int requestGeneration=generation;string cookie=await SessionCookie();if(cookie.Length==0)throw new SignedOut();
+  int requestGeneration=generation;string cookie=await LiveOps.SessionCookie(business);if(cookie.Length==0)throw new SignedOut();
   using(var request=new HttpRequestMessage(HttpMethod.Get,business.BusinessOrigin+"/api/mobile/action-items")){
   request.Headers.Add("Cookie","live_attr_session="+cookie);request.Headers.CacheControl=new CacheControlHeaderValue{NoCache=true,NoStore=true};
   using(var response=await http.SendAsync(request)){if(response.StatusCode==HttpStatusCode.Unauthorized||response.StatusCode==HttpStatusCode.Forbidden)throw new SignedOut();response.EnsureSuccessStatusCode();
    var result=json.Deserialize<Dictionary<string,object>>(await response.Content.ReadAsStringAsync());
    long userId;if(result==null||!long.TryParse(Text(result,"user_id"),out userId)||userId<1||!(result["items"] is ArrayList))throw new InvalidDataException();
    foreach(Dictionary<string,object> i in (ArrayList)result["items"]){if(Text(i,"key")=="" || Text(i,"version")=="")throw new InvalidDataException();Route(i);}
-   if(disposed || requestGeneration!=generation || cookie!=await SessionCookie())throw new SignedOut();return result;}}
+   if(disposed || requestGeneration!=generation || cookie!=await LiveOps.SessionCookie(business))throw new SignedOut();return result;}}
  }
  /// <summary>
  /// nextPoll is set before awaiting, so a failed fetch also waits fifteen seconds. While paused,

@@ -52,7 +52,7 @@ internal sealed partial class LiveWindow : Form {
                     // attempt; success returns, and the finally block still detaches the handler.
                     if (await Task.WhenAny(loaded.Task, Task.Delay(20000)) == loaded.Task && await loaded.Task) { status.Text = "页面已恢复，采集将继续；讲解等操作请确认后手动开始。"; return; }
                 }
-                catch { }
+                catch { if (view.IsDisposed || view.CoreWebView2 == null) { RemoveBrokenPage(view); status.Text = "页面已移除；其他页面继续运行"; return; } }
                 finally { if (!view.IsDisposed && view.CoreWebView2 != null) view.CoreWebView2.NavigationCompleted -= completed; }
             }
             // Reached only after all three attempts fail.
@@ -66,7 +66,7 @@ internal sealed partial class LiveWindow : Form {
         var user = accessUser;
         // This snapshot is taken before the pages are removed. It keeps each page's URL,
         // selection, hidden state and collector role so the pages can be rebuilt the same way.
-        var requested = Views.Where(v => requestedPages.ContainsKey(v)).Select(v => new { url = requestedPages[v], selected = ReferenceEquals(v, pageTabs.SelectedTab?.Controls.OfType<WebView2>().FirstOrDefault()), hidden = backgroundTabs.ContainsKey(v), collector = sourceTargets.ContainsKey(v) }).ToArray();
+        var requested = Views.Where(v => requestedPages.ContainsKey(v)).Select(v => new { url = requestedPages[v], selected = ReferenceEquals(v, Current), hidden = backgroundTabs.ContainsKey(v), collector = sourceTargets.ContainsKey(v) }).ToArray();
         var exited = platformExited.Task;
         try {
             // Once the browser budget is spent, every page is removed and automatic capture is
@@ -94,7 +94,7 @@ internal sealed partial class LiveWindow : Form {
                         // have.
                         if (page.collector) sourceTargets[view] = page.url;
                     }
-                    catch { all = false; foreach (var broken in Views.Where(v => ReferenceEquals(v, null)).ToArray()) RemoveBrokenPage(broken); }
+                    catch (Exception ex) { all = false; status.Text = "浏览器重启失败：" + ex.Message; foreach (var broken in Views.Where(v => v.IsDisposed || v.CoreWebView2 == null).ToArray()) RemoveBrokenPage(broken); }
                 }
                 if (all) { status.Text = "直播页面已恢复；自动采集继续，讲解等操作请手动重新开始。"; return; }
             }
@@ -104,12 +104,13 @@ internal sealed partial class LiveWindow : Form {
     async Task MaintainCollector() {
         if (!MaintenanceAllowed || maintenanceBusy) return;
         maintenanceBusy = true;
+        int generation = maintenanceGeneration; string user = accessUser;
         try {
             await RefreshCollectorPages(DateTime.UtcNow);
             // Ended-session catch-up runs only when the schedule says a refund pass is due and no
             // financial work is busy.
             if (!CollectorSchedule.RefundDue(DateTime.UtcNow, Collector.Finance.NextCycle, MaintenanceAllowed, financialBusy)) return;
-            await RefreshEndedSessions();
+            if (MaintenanceCurrent(generation, user)) await RefreshFinancialJobsAsync();
         }
         catch { Collector.Finance.Progress = "补采暂未完成，将自动重试"; }
         finally { maintenanceBusy = false; }
@@ -117,6 +118,13 @@ internal sealed partial class LiveWindow : Form {
     async Task PollBackgroundComments(DateTime now) {
         if (!MaintenanceAllowed || collecting || pollingComments) return;
         await PollComments();
+        await RefreshCollectorPages(now);
+    }
+    /// <summary>
+    /// Reloads background collector pages that are due, then the financial view, and returns each
+    /// collector page that wandered off its target.
+    /// </summary>
+    internal async Task RefreshCollectorPages(DateTime now) {
         if (!MaintenanceAllowed) return;
         foreach (var page in backgroundTabs.ToArray()) {
             var view = page.Key;
@@ -145,6 +153,7 @@ internal sealed partial class LiveWindow : Form {
         // The financial view follows the same refresh schedule, but it is always treated as
         // allowed and not loading.
         if (financialView != null && !financialView.IsDisposed && !financialBusy && CollectorSchedule.RefreshDue(now, financialViewRefreshed, true, false)) { financialViewRefreshed = now; financialView.CoreWebView2.Reload(); }
+        foreach (var v in sourceTargets.Keys.Where(backgroundTabs.ContainsKey).ToArray()) await RestoreCollectionTarget(v);
     }
 }
 }

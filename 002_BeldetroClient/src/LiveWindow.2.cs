@@ -71,11 +71,11 @@ internal sealed partial class LiveWindow : Form {
     /// </summary>
     void DisposeBackground(){foreach(var pair in new List<KeyValuePair<WebView2,TabPage>>(backgroundTabs)){var view=pair.Key;sourceTargets.Remove(view);loginRequired.Remove(view);requestedPages.Remove(view);screenMetrics.Remove(view);ClearConsoleEvidence(view);commentRooms.Remove(view);commentKnownRooms.Remove(view);Views.Remove(view);collectorHost.Controls.Remove(view);scripts.Forget(view);view.Dispose();pair.Value.Dispose();backgroundTabs.Remove(view);}recentSources.Remove("/screen/live/talent");}
     /// <summary>
-    /// Credentials come from the stored active shift's session when one exists, and nothing is
-    /// published without them. A room that is ending is reported as idle with an empty room. Health
+    /// Credentials come from the business page's signed-in session, and nothing is published
+    /// without them. A room that is ending is reported as idle with an empty room. Health
     /// is blank when there is no source room. Every exception is caught and ignored.
     /// </summary>
-    async Task PublishStatus(){try{SessionIdentity id=null;var prior=LocalStore.ReadInSession<ActiveShift>("active.json");if(prior!=null)id=token.Identity(prior.SessionId);var p=await token.FreshCredentials(id);if(p==null)return;var r=await Collector.Publish();var state=RoomEnding(sourceRoom)?"idle":PlatformState;await token.Status(p,state,state=="idle"?"":sourceRoom,sourceRoom.Length==0?"":CollectionHealth,AssistMode?ActiveBackgroundSources().Count:Sources.Length,r,AssistMode?assistCandidateCount:Sources.Length,candidateRooms,AssistMode?assistSource:"");}catch{}}
+    async Task PublishStatus(){try{var p=await token.FreshCredentials();if(p==null)return;var r=await Collector.Publish();var state=RoomEnding(sourceRoom)?"idle":PlatformState;await token.Status(p,state,state=="idle"?"":sourceRoom,sourceRoom.Length==0?"":CollectionHealth,AssistMode?ActiveBackgroundSources().Count:Sources.Length,r,AssistMode?assistCandidateCount:Sources.Length,candidateRooms,AssistMode?assistSource:"");}catch{}}
     /// <summary>
     /// Returns a dash for a value that is missing, null, non-numeric, negative, fractional or above
     /// 9007199254740991. Money is stored in cents, so 123456 becomes "¥1,234.56", while a count of
@@ -97,11 +97,10 @@ internal sealed partial class LiveWindow : Form {
     /// </summary>
     void RestoreWindow(){var target=WindowPresentation.RestoredState(WindowState,lastVisibleState);Show();WindowState=target;Activate();}
     /// <summary>
-    /// The close is cancelled up front because the handler awaits credentials and a dialog before
-    /// deciding. The message depends on login state and, in assist mode, on how many background
-    /// sources are active.
+    /// Asked while closing, after credentials are awaited. The message depends on login state and,
+    /// in assist mode, on how many background sources are active; OK stops capture.
     /// </summary>
-    async void OnClosing(object sender,FormClosingEventArgs e){e.Cancel=true;var p=await token.FreshCredentials();int active=AssistMode&&p!=null?ActiveBackgroundSources().Count:0;string message=p==null?"当前工具尚未登录，是否关闭采集工具？":active>0?$"后台采集仍在运行；关闭后 {active} 个直播间将暂停采集。确定关闭采集工具？":"确定关闭Beldetro直播采集工具？";if(MessageBox.Show(message,"关闭Beldetro直播采集工具",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)!=DialogResult.OK)return;scanTimer.Stop();DisposeBackground();}
+    async Task<bool> ConfirmCloseCapture(){var p=await token.FreshCredentials();int active=AssistMode&&p!=null?ActiveBackgroundSources().Count:0;string message=p==null?"当前工具尚未登录，是否关闭采集工具？":active>0?$"后台采集仍在运行；关闭后 {active} 个直播间将暂停采集。确定关闭采集工具？":"确定关闭Beldetro直播采集工具？";if(MessageBox.Show(message,"关闭Beldetro直播采集工具",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)!=DialogResult.OK)return false;captureTimer.Stop();DisposeBackground();return true;}
 /// <summary>
 /// True only when capture is enabled, there is no source room, and at least one fresh console
 /// sample exists with every fresh sample idle. Having no fresh samples means not idle.
@@ -170,5 +169,29 @@ internal string ActiveCommentPath{get;private set;}
     /// A metric is available when any current sample holds a non-null value for it.
     /// </summary>
     bool Available(string key)=>CurrentSources().Any(s=>((Dictionary<string,object>)s["metrics"]).TryGetValue(key,out var v)&&v!=null);
+    /// <summary>
+    /// Set by PrepareSample for an ended room, or by the page script for a past session.
+    /// </summary>
+    static bool Historical(Dictionary<string,object> d)=>d.TryGetValue("historical",out var v)&&Equals(v,true);
+    /// <summary>
+    /// Returns a shallow copy. For a live, current sample of sourceRoom, each null or missing metric
+    /// is filled from the other current sources, newest first; stored samples are never changed.
+    /// </summary>
+    Dictionary<string,object> DisplaySample(Dictionary<string,object> s){var copy=new Dictionary<string,object>(s);if(Convert.ToString(s["state"])!="live"||Historical(s)||Convert.ToString(s["room_id"])!=sourceRoom||!(s["metrics"] is Dictionary<string,object> own))return copy;var metrics=new Dictionary<string,object>(own);foreach(var other in CurrentSources().OrderByDescending(x=>(DateTime)x["at"]).ToArray())foreach(var pair in (Dictionary<string,object>)other["metrics"])if(pair.Value!=null&&(!metrics.TryGetValue(pair.Key,out var v)||v==null))metrics[pair.Key]=pair.Value;copy["metrics"]=metrics;return copy;}
+    /// <summary>
+    /// True while the live assistant is open in this window; assistRunning holds the console pages
+    /// whose 讲解 automation reported itself running.
+    /// </summary>
+    bool AssistMode;
+    readonly HashSet<WebView2> assistRunning=new HashSet<WebView2>();
+    List<WebView2> ActiveBackgroundSources()=>backgroundTabs.Keys.Where(v=>!v.IsDisposed&&v.CoreWebView2!=null&&IsCapturePage(v.CoreWebView2.Source)).ToList();
+    WebView2[] Sources=>Views.Where(v=>!v.IsDisposed&&v.CoreWebView2!=null&&IsCapturePage(v.CoreWebView2.Source)).ToArray();
+    string[] candidateRooms=>orderSources.Values.Where(r=>Equals(r["live"],true)).Select(r=>Convert.ToString(r["room_id"])).ToArray();
+    int assistCandidateCount=>candidateRooms.Length;
+    string assistSource=>AssistMode&&Current!=null&&SourcePath(Current)=="/dashboard/live/control"?PageKey(Current.CoreWebView2.Source):"";
+    WebView2[] assistAccounts=>Views.Where(v=>!v.IsDisposed&&!backgroundTabs.ContainsKey(v)&&SourcePath(v)=="/dashboard/live/control").ToArray();
+    int SourceAssistIndex(WebView2 v)=>Array.IndexOf(assistAccounts,v);
+    AssistVideo CurrentAssistVideo(WebView2 account)=>new AssistVideo{View=account,Active=assistRunning.Contains(account)};
+    internal sealed class AssistVideo{internal WebView2 View;internal bool Active;}
 }
 }

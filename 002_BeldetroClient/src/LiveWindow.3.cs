@@ -2,8 +2,8 @@
  * Handles this window's startup, the update handoff and the checks that gate updates.
  * WorkspaceLoad starts the embedded business browser, hooks its events, shows the workspace and,
  * when an update token is present, continues into the update startup. WatchUpdateTicket polls the
- * token's ticket files and then either reveals the window or closes it. EnsurePreviewsReady and
- * CleanupBeforeManualUpdate share flags such as closePending, closeApproved, collecting and
+ * token's ticket files and then either reveals the window or closes it. SafeForAutomaticUpdate and
+ * UpdateNow share flags such as closePending, closeApproved, collecting and
  * financialBusy to decide whether an automatic or a confirmed manual update may go ahead.
  */
 using System;
@@ -36,13 +36,33 @@ namespace Beldetro.Client
                 status.Text = "按账号进入自己的工作台；业务提醒已开启。";
                 // The update startup runs only after home navigation has finished and the status
                 // text is set.
-                if (UpdateToken != null) await CompleteUpdateStartup();
+                if (UpdateToken != null) await WatchUpdateTicket();
             }
             catch (Exception exc)
             {
                 status.Text = "初始化未完成，可关闭后重试：" + exc.GetType().Name;
                 ClearCapture("客户端初始化未完成");
+                if (UpdateToken != null) { closeApproved = true; Close(); }
             }
+        }
+
+        internal void ShowWorkspace()
+        {
+            split.Panel2Collapsed = false; split.Panel1Collapsed = true;
+            SyncPlatformHosts(); Business.Focus();
+        }
+        /// <summary>
+        /// Capture keeps running behind the workspace, which the collector status reports as
+        /// background.
+        /// </summary>
+        bool WorkspaceMode { get { return split.Panel1Collapsed; } }
+        /// <summary>
+        /// The handoff is already prepared, so the close goes through without prompts.
+        /// </summary>
+        internal void CloseForAutomaticUpdate()
+        {
+            closeApproved = true; exitRequested = true; captureTimer.Stop();
+            BeginInvoke(new Action(Close));
         }
 
         private async Task WatchUpdateTicket()
@@ -79,7 +99,7 @@ namespace Beldetro.Client
             closeApproved = true; Close();
         }
 
-        private async Task<bool> EnsurePreviewsReady()
+        internal async Task<bool> SafeForAutomaticUpdate()
         {
             // The cheap flag checks come first, so any sign of busy work returns false before a
             // page script runs.
@@ -102,7 +122,7 @@ namespace Beldetro.Client
             return await Attendance.SafeForAutomaticUpdate() && await Business.SafeForAutomaticUpdate();
         }
 
-        private async Task<bool> CleanupBeforeManualUpdate()
+        internal async Task<bool> UpdateNow()
         {
             if (closePending || closeApproved || !Ready || !Enabled) return false;
             // While this is set, repeat clicks and automatic update checks return false; the outer

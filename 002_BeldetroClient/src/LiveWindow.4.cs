@@ -54,6 +54,37 @@ namespace Beldetro.Client
             }
             catch { }
         }
+        internal void ObserveAccess(object sender, CoreWebView2WebResourceResponseReceivedEventArgs e) { OnResourceResponseReceived(e); }
+        /// <summary>
+        /// Access is read again for each business document that loads.
+        /// </summary>
+        async void PrepareBusiness(object sender, CoreWebView2NavigationCompletedEventArgs e)
+        {
+            if (IsDisposed || !e.IsSuccess) return;
+            await RefreshAccess();
+        }
+        /// <summary>
+        /// A new account drops the previous account's pages, evidence and maintenance. Live items,
+        /// the metrics and the attendance entry follow the live permission; losing it pauses
+        /// capture. A single-department user leaves the department list for their landing page.
+        /// </summary>
+        void ApplyAccess(Dictionary<string, object> user)
+        {
+            string id = DesktopAccess.Text(user, "id"); bool live = DesktopAccess.Live(user), was = LiveAllowed;
+            if (id != accessUser)
+            {
+                CancelMaintenance();
+                foreach (var view in Views.ToArray()) RemoveBrokenPage(view);
+                ResetConsoleEvidence(); sourceRoom = ""; resumedIdentity = null;
+            }
+            accessUser = id; LiveAllowed = live;
+            foreach (var item in liveItems) item.Visible = live;
+            metricsPanel.Visible = live; Attendance.SetAvailable(live);
+            if (was && !live) { PauseCapture(); ShowWorkspace(); }
+            string landing = DesktopAccess.Landing(user);
+            Uri page;
+            if (landing != null && Business.Ready && Uri.TryCreate(Business.Browser.CoreWebView2.Source, UriKind.Absolute, out page) && Policy.IsBusiness(page.AbsoluteUri, Business.BusinessOrigin) && page.AbsolutePath == "/departments.html") Business.Browser.CoreWebView2.Navigate(Business.BusinessOrigin + landing);
+        }
         async Task RefreshAccess()
         {
             // A call made while another refresh is pending is dropped, not queued.
@@ -118,7 +149,7 @@ namespace Beldetro.Client
                 if (phase == "ready" && LiveAllowed)
                 {
                     if (raisedObject == "\"attendance\"") await Attendance.Open();
-                    else if (raisedObject == "\"assistant\"") await OpenAssist(true);
+                    else if (raisedObject == "\"assistant\"") await ToggleCapture(true);
                 }
                 // For example "ready:True". The file is rewritten only when this pair changes, and
                 // write failures are ignored.
@@ -159,6 +190,10 @@ namespace Beldetro.Client
             platformEnvironment.BrowserProcessExited += kq;
             if (!LiveAllowed || identity != accessUser) throw new InvalidOperationException("账号已切换");
         }
+        /// <summary>
+        /// The exit signal RecoverBrowserPages waits for; it arms a fresh one itself.
+        /// </summary>
+        void kq(object sender, CoreWebView2BrowserProcessExitedEventArgs e) { platformExited.TrySetResult(true); }
         sealed partial class WebPage
         {
             public WebView2 view;

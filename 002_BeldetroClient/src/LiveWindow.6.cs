@@ -51,8 +51,9 @@ namespace Beldetro.Client
      }
     // Incrementing epoch invalidates any CaptureCurrent still awaiting a read.
     scripts.Forget(view);view.Dispose();epoch++;
-    // The capture display resets only when no tabs remain and capture is not both bound and
-    // enabled.
+    // With no tab left the assistant has nothing to serve. The capture display resets only when
+    // no tabs remain and capture is not both bound and enabled.
+    if(Platforms.TabCount==0)AssistMode=false;
     if(Platforms.TabCount==0)
      if(!Collector.Bound||!CaptureEnabled)
      {
@@ -76,9 +77,9 @@ namespace Beldetro.Client
    collecting=true;
    try
    {
-    await KeepConsole();if(AssistMode)await EnsureAssist(view);if(view!=null&&!view.IsDisposed&&view.CoreWebView2!=null)await CaptureCurrent(view);
+    await SyncCollectionPages();if(AssistMode)await EnsureAssist(view);if(view!=null&&!view.IsDisposed&&view.CoreWebView2!=null)await CaptureCurrent(view);
     // The other views are read concurrently from a copy, since Views can change while awaiting.
-    if(!IsDisposed)await Task.WhenAll(Views.ToArray().Where(other=>other!=view).Select(CaptureOther));
+    if(!IsDisposed)await Task.WhenAll(Views.ToArray().Where(other=>other!=view).Select(ReceiveCapture));
     if(!IsDisposed&&LastSample!=null&&Current==view&&view!=null&&CaptureEnabled)
     {
      var analyzed=DisplaySample(LastSample);var m=analyzed["metrics"] as Dictionary<string,object>;Sales.Text=FormatMetric(m,"cumulative_sales_cents",true);Orders.Text=FormatMetric(m,"transaction_count",false);Viewers.Text=FormatMetric(m,"online_viewers",false);
@@ -99,14 +100,28 @@ namespace Beldetro.Client
      try{await PublishAssist(other,ended);}catch{}
     }
    }
-   await MaintainSources();
-   await PublishUnifiedCapture();
+   await RememberSourceRoom();
+   await CollectLiveRooms();
    RevealLoginRedirects();UpdateCollectionHealth();
    await UploadPending();
   }
+  WebView2 Current=>Platforms.SelectedTab?.Tag as WebView2;
+  void ClearCapture(string message)
+  {
+   LastSample=null;CaptureStatus.Text=message;Sales.Text=Orders.Text=Viewers.Text="—";captureHint.Text=captureTime.Text="";
+  }
+  /// <summary>
+  /// Reads the selected page now, when capture is on and the script is loaded.
+  /// </summary>
+  async Task CaptureOnce()
+  {
+   var view=Current;
+   if(view==null||view.IsDisposed||view.CoreWebView2==null||!CaptureEnabled||captureScript==null)return;
+   await CaptureCurrent(view);
+  }
   async Task CaptureCurrent(WebView2 view)
   {
-   if(recoveringPages.Contains(view))return;
+   if(!LiveAllowed||recoveringBrowser||recoveringPages.Contains(view)||view.CoreWebView2==null)return;
    string source=view.CoreWebView2.Source;
    if(!IsCapturePage(source)){ClearCapture("等待直播后台登录或读取其他采集页");return;}
    int requestEpoch=epoch;
@@ -139,9 +154,8 @@ namespace Beldetro.Client
     CaptureStatus.Text=Historical(sample)?"已结束 · 历史场次数据":state=="live"?"直播中 · 本机采集":state=="idle"?"当前未开播 / 已结束":state=="needs_login"?"请先登录直播后台":"尚未确认直播状态";
     Sales.Text=FormatMetric(metrics,"cumulative_sales_cents",true);Orders.Text=FormatMetric(metrics,"transaction_count",false);Viewers.Text=FormatMetric(metrics,"online_viewers",false);
     captureHint.Text=Historical(sample)?"本场已结束；历史读数仅供核对，不计入当前直播。":"同场指标自动汇总；已连接的直播间自动上传。";
-    // The lookup uses the Windows zone id; if it fails, the catch clears the display.
-    var beijing=TimeZoneInfo.FindSystemTimeZoneById("China Standard Time");
-    captureTime.Text="读取于 "+TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow,beijing).ToString("yyyy-MM-dd HH:mm:ss")+" · 北京时间";
+    // Beijing time is UTC+8 all year, so no zone lookup is needed.
+    captureTime.Text="读取于 "+DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd HH:mm:ss")+" · 北京时间";
    }
    catch{if(!IsDisposed&&requestEpoch==epoch)ClearCapture("页面暂未识别，稍后重试");}
   }

@@ -62,6 +62,8 @@ namespace Beldetro.Client {
                 // The sample must report the same scheme-and-host and path as the page that
                 // produced it; the trailing slash is trimmed so "/a/" matches "/a".
                 if (Convert.ToString(data["origin"]) != page.GetLeftPart(UriPartial.Authority) || Convert.ToString(data["path"]) != page.AbsolutePath.TrimEnd('/')) return;
+                string state = Convert.ToString(data["state"]);
+                if ((state != "live" && state != "idle" && state != "needs_login" && state != "unrecognized") || !(data["metrics"] is Dictionary<string, object>)) return;
                 // Mirror views only refresh the overlay and never queue a sample.
                 if (VisibleConsoleMirror(view)) {
                     data = PrepareMirrorComments(view, data);
@@ -77,14 +79,14 @@ namespace Beldetro.Client {
         }
         async Task ToggleCapture(bool openConsole) {
             if (!LiveAllowed) { ShowWorkspace(); return; }
-            await EnsurePlatform();
-            CaptureEnabled = true;
+            await EnsurePlatformEnvironment();
+            CaptureEnabled = true; AssistMode = true;
             autoCapture.Text = "暂停自动采集";
             captureTimer.Start();
             split.Panel1Collapsed = false;
             split.Panel2Collapsed = true;
             SyncPlatformHosts();
-            if (openConsole) await OpenConsole();
+            if (openConsole) await ShowConsole();
             // This first pass injects the script without showing it unless this view was already
             // requested; the second pass, after requestedAssist is set, appends the show call.
             await EnsureAssist(Current);
@@ -110,7 +112,8 @@ namespace Beldetro.Client {
             if (backgroundTabs.ContainsKey(target) || !IsCapturePage(target.CoreWebView2.Source)) return;
             // State becomes "paused" while capture is off, "history" for historical samples, and
             // otherwise the sample's own state; metrics is null when the sample has none.
-            await ReadPage(target, "window.BeldetroLiveAssist&&window.BeldetroLiveAssist.updateContext(" + json.Serialize(new { state = CaptureEnabled ? (Historical(data) ? (object)"history" : data["state"]) : "paused", room_id = data["room_id"], metrics = data.ContainsKey("metrics") ? data["metrics"] : null }) + ")");
+            string running = await ReadPage(target, "window.BeldetroLiveAssist&&window.BeldetroLiveAssist.updateContext(" + json.Serialize(new { state = CaptureEnabled ? (Historical(data) ? (object)"history" : data["state"]) : "paused", room_id = data["room_id"], metrics = data.ContainsKey("metrics") ? data["metrics"] : null }) + ")");
+            if (running == "true") assistRunning.Add(target); else assistRunning.Remove(target);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Beldetro.Client
 {
     internal sealed partial class LiveWindow:Form
     {
-        async Task Refresh()
+        new async Task Refresh()
         {
             // When live collection is not allowed, the status bar is hidden and nothing below
             // runs.
@@ -71,6 +71,7 @@ namespace Beldetro.Client
                 foreach(var view in Views)if(view.CoreWebView2!=null&&!await CanLeavePlatform(view))return;
                 if(!await Attendance.CanLeave())return;
                 if(!await Business.CanLeaveEmbedded())return;
+                if(!await ConfirmCloseCapture())return;
                 Enabled=false;
                 // Input stays blocked during Prepare and is re-enabled even if Prepare throws.
                 try{await Updater.Prepare(false);}finally{Enabled=true;}
@@ -136,7 +137,7 @@ namespace Beldetro.Client
                 // and any listed metric is not yet released. It is also opened when comments have
                 // been unavailable for more than 3 seconds while bound, where MinValue means
                 // comments were never unavailable.
-                bool missingMetric=DateTime.UtcNow-sourceRoomAt>TimeSpan.FromSeconds(20)&&new[]{"cumulative_sales_cents","item_count","online_viewers","new_followers","uv_value_cents","conversion_rate_basis_points","avg_watch_seconds"}.Any(f=>!RoomReleased(f));
+                bool missingMetric=DateTime.UtcNow-sourceRoomAt>TimeSpan.FromSeconds(20)&&new[]{"cumulative_sales_cents","item_count","online_viewers","new_followers","uv_value_cents","conversion_rate_basis_points","avg_watch_seconds"}.Any(f=>!Available(f));
                 bool codeMissing=Collector.Bound&&commentUnavailableSince!=DateTime.MinValue&&DateTime.UtcNow-commentUnavailableSince>TimeSpan.FromSeconds(3);
                 string anchorUrl="https://compass.jinritemai.com/screen/anchor/talent?live_room_id="+room;
                 if(missingMetric||codeMissing)await EnsureCollectionPage(anchorUrl);

@@ -44,6 +44,11 @@ namespace Beldetro.Client
                 catch {}
         }
 
+        /// <summary>
+        /// The views shown as tabs, in tab order; background views are not in it.
+        /// </summary>
+        List<WebView2> VisibleViews => Platforms.TabPages.Cast<TabPage>().Select(t => t.Tag as WebView2).Where(v => v != null).ToList();
+
         async Task PollComments()
         {
             // The pollingComments flag is cleared only in the finally block, so a poll that starts
@@ -59,7 +64,7 @@ namespace Beldetro.Client
                 // Covers views that have known rooms and views that have a current room, visited
                 // in their Visible order.
                 var knownViews = commentKnownRooms.Keys.Union(commentRooms.Keys);
-                foreach (var view in knownViews.OrderBy(value => Visible.IndexOf(value)).ToArray())
+                foreach (var view in knownViews.OrderBy(value => VisibleViews.IndexOf(value)).ToArray())
                 {
                     commentRooms.TryGetValue(view, out string room);
                     string source = view.IsDisposed || view.CoreWebView2 == null ? "" : view.CoreWebView2.Source;
@@ -85,7 +90,7 @@ namespace Beldetro.Client
                 // live control path.
                 WebView2 selected = snapshots
                     .Where(candidate => LiveAllowed && CaptureEnabled)
-                    .OrderBy(candidate => (Visible.IndexOf(candidate.Key) >= 0 ? 0 : 1) + (candidate.Key == activeCommentView ? 0 : 1))
+                    .OrderBy(candidate => (VisibleViews.IndexOf(candidate.Key) >= 0 ? 0 : 1) + (candidate.Key == activeCommentView ? 0 : 1))
                     .ThenBy(candidate => ((bool)candidate.Value["dom_ready"] ? 0 : 1) + ((bool)candidate.Value["active"] ? 0 : 1) + 1)
                     .ThenBy(candidate => SourcePath(candidate.Key) == "/dashboard/live/control" ? 0 : 1)
                     .Select(candidate => candidate.Key)
@@ -120,7 +125,7 @@ namespace Beldetro.Client
                 }
                 // MaintainSources runs on every poll for as long as no comment source is
                 // available.
-                if (commentUnavailableSince != DateTime.MinValue) await MaintainSources();
+                if (commentUnavailableSince != DateTime.MinValue) await RememberSourceRoom();
             }
             catch { Collector.Comments.Error = "评论采集暂未就绪，将自动重试。"; }
             finally { pollingComments = false; }
@@ -132,13 +137,9 @@ namespace Beldetro.Client
         async Task CollectLiveRooms()
         {
             if (!CaptureEnabled) return;
-            // Mirror console entries are kept only if the partner check returns an id and their
-            // source_capability equals PrincipalValue.
-            Dictionary<string, object>[] trusted = CurrentSources().Concat(mirrorConsoleSources.Values.Where(value =>
-            {
-                string[] id = LiveCapability.Partner(value, System.Convert.ToString(value["partner_id"]));
-                return id != null && value.TryGetValue("source_capability", out var values) && System.Convert.ToString(values) == LiveCapability.PrincipalValue;
-            })).ToArray();
+            // Mirror console entries are kept only while fresh, live and for sourceRoom.
+            Dictionary<string, object>[] trusted = CurrentSources().Concat(mirrorConsoleSources.Where(p =>
+                FreshConsole(p.Key, p.Value) && Convert.ToString(p.Value["state"]) == "live" && Convert.ToString(p.Value["room_id"]) == sourceRoom).Select(p => p.Value)).ToArray();
             // With no accepted source the labels keep their previous values.
             if (trusted.Length == 0) return;
             var sample = DisplaySample(trusted[0]);

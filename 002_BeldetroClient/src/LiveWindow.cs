@@ -8,6 +8,8 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
@@ -134,14 +136,126 @@ namespace Beldetro.Client {
         System.Threading.Tasks.TaskCompletionSource<bool> platformExited;
         string refreshStatus;
         /// <summary>
+        /// Talks to the business server for the signed-in account, not for the paired device.
+        /// </summary>
+        readonly LiveOps token;
+        /// <summary>
+        /// Builds the whole window; the business browser starts on Shown, in WorkspaceLoad. The
+        /// business page fills the workspace, the live area holds the platform tabs under the
+        /// metrics, and background collector pages live in collectorHost off-screen.
+        /// </summary>
+        internal LiveWindow(string origin) {
+            Text = "博匠工作台 · 电脑版"; Font = new Font("Microsoft YaHei UI", 9F); BackColor = Color.FromArgb(245, 247, 251); AutoScaleMode = AutoScaleMode.Dpi;
+            StartPosition = FormStartPosition.Manual; Bounds = WindowPresentation.InitialBounds(Screen.PrimaryScreen.WorkingArea); MinimumSize = WindowPresentation.MinimumBounds(Screen.PrimaryScreen.WorkingArea);
+            string icon = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app.ico");
+            if (File.Exists(icon)) Icon = new Icon(icon);
+            // Beside the update cache; the attendance card reuses BusinessProfile through
+            // ProfileFolder, so both business views share one browser environment.
+            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Beldetro", "Workspace");
+            BusinessProfile = Path.Combine(root, "WebView2"); platformProfile = Path.Combine(root, "LiveWebView2");
+            Collector = new CollectorSession(Path.Combine(root, "collector"), origin);
+            sourceRoom = collectionHealth = ActiveCommentPath = refreshStatus = "";
+            platformExited = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            scripts = new BoundedScripts();
+
+            split = new SplitContainer { Dock = DockStyle.Fill, Panel1Collapsed = true };
+            metricsPanel = new Panel { Dock = DockStyle.Top, Height = 76, BackColor = Color.White, Visible = false };
+            CaptureStatus = new Label { Text = "等待读取当前页面…", Location = new Point(16, 12), Size = new Size(260, 22), Font = new Font(Font, FontStyle.Bold) };
+            captureHint = new Label { Location = new Point(16, 42), Size = new Size(420, 22), ForeColor = Color.FromArgb(89, 107, 130) };
+            captureTime = new Label { Location = new Point(840, 42), Size = new Size(300, 22), ForeColor = Color.FromArgb(89, 107, 130) };
+            metricsPanel.Controls.AddRange(new Control[] { CaptureStatus, captureHint, captureTime });
+            int left = 300; Label Metric(string caption) { metricsPanel.Controls.Add(new Label { Text = caption, Location = new Point(left, 14), AutoSize = true }); var value = new Label { Text = "—", Location = new Point(left + 64, 8), Size = new Size(150, 28), Font = new Font(Font.FontFamily, 13F, FontStyle.Bold) }; metricsPanel.Controls.Add(value); left += 230; return value; }
+            Sales = Metric("成交金额"); Orders = Metric("成交订单"); Viewers = Metric("在线人数");
+            Platforms = new TabControl { Dock = DockStyle.Fill };
+            split.Panel1.Controls.Add(Platforms); split.Panel1.Controls.Add(metricsPanel);
+            collectorHost = new Panel { Visible = true };
+
+            Business = new ClientWindow(origin, BusinessProfile, isPopup: true);
+            Business.TextChanged += delegate { Text = Business.Text; };
+            Business.EmbedForLive(split.Panel2);
+            token = new LiveOps(Business);
+
+            var tools = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, RenderMode = ToolStripRenderMode.System, BackColor = Color.White, Padding = new Padding(14, 6, 14, 6), Font = Font };
+            var product = new ToolStripLabel("B·  博匠") { Font = new Font("Microsoft YaHei UI", 12F, FontStyle.Bold), Margin = new Padding(0, 0, 18, 0) };
+            var workspace = new ToolStripButton("工作台"); var console = new ToolStripButton("打开百应"); var connect = new ToolStripButton("连接采集");
+            autoCapture = new ToolStripButton("开启自动采集");
+            more = new ToolStripDropDownButton("更多") { Alignment = ToolStripItemAlignment.Right };
+            Business.UpdateButton.Alignment = ToolStripItemAlignment.Right;
+            tools.Items.AddRange(new ToolStripItem[] { product, workspace, console, autoCapture, connect, more, Business.UpdateButton });
+            pause = new ToolStripMenuItem("暂停采集"); read = new ToolStripMenuItem("立即读取当前页");
+            var hideAssist = new ToolStripMenuItem("收起助手"); var closePage = new ToolStripMenuItem("关闭当前页");
+            var updateItem = new ToolStripMenuItem("软件更新");
+            more.DropDownItems.AddRange(new ToolStripItem[] { pause, read, hideAssist, closePage, new ToolStripSeparator() });
+            more.DropDownItems.Add("打印", null, delegate { Business.PrintCurrent(); });
+            more.DropDownItems.Add("下载记录", null, delegate { Business.ShowDownloads(); });
+            more.DropDownItems.Add("待办提醒开关", null, async delegate { await WorkReminders.Toggle(); });
+            more.DropDownItems.Add("测试提醒", null, delegate { WorkReminders.ShowTest(); });
+            more.DropDownItems.Add(updateItem);
+            more.DropDownItems.Add("退出", null, delegate { exitRequested = true; Close(); });
+            liveItems = new List<ToolStripItem> { console, autoCapture, connect, pause, read, hideAssist, closePage };
+            foreach (var item in liveItems) item.Visible = false;
+
+            var strip = new StatusStrip { SizingGrip = true, BackColor = BackColor };
+            status = new ToolStripStatusLabel("正在连接工作台…") { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
+            uploadStatus = new ToolStripStatusLabel("直播采集尚未连接") { IsLink = true, Visible = false };
+            noticeStatus = new ToolStripStatusLabel("");
+            strip.Items.AddRange(new ToolStripItem[] { status, uploadStatus, noticeStatus });
+            Controls.Add(split); Controls.Add(collectorHost); Controls.Add(tools); Controls.Add(strip);
+            tools.Dock = DockStyle.Top; strip.Dock = DockStyle.Bottom;
+
+            Attendance = new AttendanceFlyout(this, Business, split.Panel2);
+            WorkReminders = new DesktopReminders(Business, this, ShowWorkspace, RestoreWindow) { StatusChanged = s => noticeStatus.Text = s };
+            Updater = new DesktopUpdater(this, updateItem);
+
+            reminder = new NotifyIcon { Icon = Icon, Text = "Beldetro直播采集", Visible = UpdateToken == null, ContextMenuStrip = new ContextMenuStrip() };
+            reminder.ContextMenuStrip.Items.Add("打开", null, delegate { RestoreWindow(); });
+            reminder.ContextMenuStrip.Items.Add("退出", null, delegate { exitRequested = true; Close(); });
+            reminder.DoubleClick += delegate { RestoreWindow(); };
+            // The end-of-live balloon asks staff to check their clock-out.
+            reminder.BalloonTipClicked += async delegate { RestoreWindow(); await Attendance.Open(); };
+
+            captureTimer = new System.Windows.Forms.Timer { Interval = 5000 }; captureTimer.Tick += async delegate { await Tick(); };
+            uploadTimer = new System.Windows.Forms.Timer { Interval = 15000 }; uploadTimer.Tick += async delegate { await UploadPending(); await Refresh(); };
+            // Faster than CommentOutbox's 4-second readiness window, so the snapshot stays fresh.
+            commentTimer = new System.Windows.Forms.Timer { Interval = 3000 }; commentTimer.Tick += async delegate { await PollBackgroundComments(DateTime.UtcNow); };
+            accessTimer = new System.Windows.Forms.Timer { Interval = 5000 }; accessTimer.Tick += async delegate { await RefreshAccess(); };
+            maintenanceTimer = new System.Windows.Forms.Timer { Interval = 30000 }; maintenanceTimer.Tick += async delegate { await MaintainCollector(); };
+            uploadTimer.Start(); commentTimer.Start(); maintenanceTimer.Start();
+
+            workspace.Click += delegate { ShowWorkspace(); };
+            console.Click += async delegate { await ToggleCapture(true); };
+            autoCapture.Click += async delegate { if (CaptureEnabled) PauseCapture(); else if (!Collector.Bound) await OpenCollectorDialog(); else await StartAutomaticCapture(); };
+            connect.Click += async delegate { await OpenCollectorDialog(); };
+            uploadStatus.Click += async delegate { await OpenCollectorDialog(); };
+            pause.Click += delegate { PauseCapture(); };
+            read.Click += async delegate { await CaptureOnce(); };
+            hideAssist.Click += delegate { ClosePlatformPanel(Current); };
+            closePage.Click += async delegate { if (Current != null && await NeedsProtectedClose(Current)) await ClosePlatform(Current); };
+            Platforms.SelectedIndexChanged += async delegate { epoch++; ClearCapture("等待读取当前页面…"); if (AssistMode) await EnsureAssist(Current); await CaptureOnce(); };
+            // A middle click closes the tab under the pointer, with the same check as 关闭当前页.
+            Platforms.MouseUp += async (s, e) => { if (e.Button != MouseButtons.Middle) return; for (int i = 0; i < Platforms.TabCount; i++) if (Platforms.GetTabRect(i).Contains(e.Location) && Platforms.TabPages[i].Tag is WebView2 view && await NeedsProtectedClose(view)) { await ClosePlatform(view); return; } };
+            Shown += async delegate { await WorkspaceLoad(); };
+            FormClosing += (s, e) => AskCloseLiveWindow(e);
+            FormClosed += delegate {
+                foreach (var timer in new[] { captureTimer, uploadTimer, commentTimer, accessTimer, maintenanceTimer }) { timer.Stop(); timer.Dispose(); }
+                DisposeBackground(); Updater.Dispose(); WorkReminders.Dispose(); Attendance.Dispose(); Collector.Dispose(); Business.DiscardEmbedded();
+                reminder.Visible = false; reminder.Dispose();
+            };
+            Resize += delegate { SyncPlatformHosts(); };
+            SyncPlatformHosts();
+            // During an update handoff the window runs unseen until WatchUpdateTicket shows or
+            // closes it.
+            if (UpdateToken != null) { Opacity = 0; ShowInTaskbar = false; Enabled = false; }
+        }
+        /// <summary>
         /// The view's CoreWebView2 must already be initialised, and the call must come from the UI
-        /// thread.
+        /// thread. A read that takes over 10 seconds throws TimeoutException.
         /// </summary>
         async System.Threading.Tasks.Task<string> ReadPage(WebView2 view, string script) {
             // WebView2 returns the script's value as JSON text, so a script returning abc yields
             // "abc" with the quotes, and undefined yields null. Callers must decode the text, for
             // example with json.
-            string result = await view.CoreWebView2.ExecuteScriptAsync(script);
+            string result = await scripts.Read(view, () => view.CoreWebView2.ExecuteScriptAsync(script), 10000);
             return result;
         }
         /// <summary>
@@ -154,17 +268,16 @@ namespace Beldetro.Client {
             // ConfigureAwait(true) resumes on the UI thread, so the finally block resets the flag
             // on the same thread that set it. Errors are logged and swallowed, and the finally
             // block clears the flag even on failure, so one bad upload never blocks later ones.
-            try { await Collector.UploadPending().ConfigureAwait(true); }
+            try { await Collector.Flush().ConfigureAwait(true); }
             catch (Exception exception) { LogLiveError(exception); }
             finally { resumingCollector = false; }
         }
         /// <summary>
-        /// Refreshes the views one at a time. If a Refresh throws, the remaining views are skipped
-        /// and the exception reaches the caller. Views must not change while the loop runs, because
-        /// changing a List during foreach throws.
+        /// Reads the views one at a time, from a copy of Views, because the list can change while
+        /// a read awaits.
         /// </summary>
         async System.Threading.Tasks.Task CheckCollectionNow() {
-            foreach (WebView2 view in Views) await Refresh(view);
+            foreach (WebView2 view in Views.ToArray()) await ReceiveCapture(view);
         }
         /// <summary>
         /// Returns at once if capture is already on, so repeated button clicks or timer calls are
@@ -180,7 +293,31 @@ namespace Beldetro.Client {
             // UpdateCapture runs only after every view has been refreshed. If a refresh throws, it
             // is skipped, while capture and its timer stay enabled.
             await CheckCollectionNow();
-            UpdateCapture();
+            await UpdateCapture();
+        }
+        /// <summary>
+        /// The button follows the capture state; turning capture on loads the platform environment
+        /// and scripts and opens the hidden console collector.
+        /// </summary>
+        async System.Threading.Tasks.Task UpdateCapture() {
+            autoCapture.Text = CaptureEnabled ? "暂停自动采集" : "开启自动采集";
+            try {
+                if (LiveAllowed && CaptureEnabled) { await EnsurePlatformEnvironment(); await SyncCollectionPages(); }
+                UpdateCollectionHealth(); status.Text = collectionHealth;
+            }
+            catch (Exception exception) { status.Text = "自动采集暂未开启：" + exception.Message; }
+        }
+        void PauseCapture() {
+            CaptureEnabled = false; AssistMode = false; captureTimer.Stop(); autoCapture.Text = "开启自动采集";
+            foreach (var view in Views.ToArray()) CaptureStop(view);
+            CollectComments(); Collector.Comments.Pause(); ClearCapture("采集已暂停");
+        }
+        /// <summary>
+        /// The message is what the status bar shows through Collector.Error.
+        /// </summary>
+        void LogLiveError(Exception exception) {
+            Collector.Error = exception is InvalidOperationException ? exception.Message : "上传暂未成功，记录保留本机，恢复网络后重试。";
+            System.Diagnostics.Debug.WriteLine(exception);
         }
     }
 }

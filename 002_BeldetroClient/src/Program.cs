@@ -1,13 +1,12 @@
 /*
  * Tracks each console page's live, idle or ended evidence, chooses which page's state is mirrored
- * to the collector, rebuilds crashed browser pages and runs the periodic maintenance pass.
+ * to the collector, and holds the checks that gate maintenance and page recovery.
  * PrepareMirrorComments passes every console sample through identity, state and comment-room
  * steps, then stores it in mirrorConsoleSources and consoleSamples. ReconcileMirrorRoom later
  * picks one fresh sample, and QueueMirrorStatus enqueues it at most once per observation time.
  * Many dictionaries keyed by the WebView2 instance share this state, so ClearConsoleEvidence and
- * InvalidatePage drop them together. MaintenanceTick runs its steps one at a time and stops
- * whenever CancelMaintenance bumps maintenanceGeneration or accessUser changes, while
- * RecoveryBudget rate-limits page recovery.
+ * InvalidatePage drop them together. Maintenance stops whenever CancelMaintenance bumps
+ * maintenanceGeneration or accessUser changes, while RecoveryBudget rate-limits page recovery.
  */
 using System;
 using System.Collections.Generic;
@@ -329,19 +328,6 @@ namespace Beldetro.Client
         }
 
         /// <summary>
-        /// Nothing here is awaited, so the whole body runs synchronously before the caller
-        /// continues. Disposed observers are pruned first, and a failure on one view is ignored so
-        /// the other views are still processed.
-        /// </summary>
-        private async void DisableCommentObservers()
-        {
-            foreach (var view in commentObservers.Keys.Where(v => v.IsDisposed).ToArray())
-            { commentObservers.Remove(view); commentRooms.Remove(view); }
-            foreach (var view in Views.Where(v => !v.IsDisposed && v.CoreWebView2 != null).ToArray())
-            { try { CommentEvidence.RemoveObserver(view, commentObservers); } catch { } }
-        }
-
-        /// <summary>
         /// Gates every maintenance step: the form must be alive, live mode allowed, capture
         /// enabled, the collector bound and the browser environment created.
         /// </summary>
@@ -407,52 +393,6 @@ namespace Beldetro.Client
             Views.Remove(view); view.Dispose();
         }
         /// <summary>
-        /// Browser-process exits are ignored here. Each page path has its own recovery budget. An
-        /// unresponsive renderer is reloaded, and any other failure kind re-creates the core with
-        /// the shared environment for the current user. If rebuilding throws, the page is removed
-        /// rather than retried.
-        /// </summary>
-        private async Task RecoverPlatform(Microsoft.Web.WebView2.WinForms.WebView2 view, CoreWebView2ProcessFailedKind kind)
-        {
-            if (IsDisposed || view.IsDisposed || !LiveAllowed) return;
-            if (kind == CoreWebView2ProcessFailedKind.BrowserProcessExited) return;
-            if (!RecoveryBudget(SourcePath(view)) || !LiveAllowed) return;
-            try
-            {
-                InvalidatePage(view);
-                if (kind == CoreWebView2ProcessFailedKind.RenderProcessUnresponsive) await view.ReloadAsync();
-                else await view.EnsureCoreWebView2Async(WebView2Options.Create(platformEnvironment, accessUser));
-                Restore();
-                if (view == Current && CaptureEnabled && IsDisposed == false) status.Text = "页面已重建；已停止自动续点";
-            }
-            catch { if (IsDisposed || view.IsDisposed) return; RemoveBrokenPage(view);
-                    // Restore runs only while a current view still exists after the removal.
-                    if (Current != null) Restore(); status.Text = "页面已移除；其他页面继续运行"; }
-        }
-
-        /// <summary>
-        /// Every call shares the single "browser" budget key. The order is: invalidate all pages,
-        /// re-create initialized cores including detached financial views, clear the collection
-        /// session, then re-create every page's core and restore. Errors on a single view are
-        /// swallowed so the rest still run.
-        /// </summary>
-        private async Task RecoverBrowserPages()
-        {
-            if (IsDisposed || !LiveAllowed) return;
-            if (!RecoveryBudget("browser")) return;
-            foreach (var view in Views.Where(v => !v.IsDisposed).Distinct().ToArray()) InvalidatePage(view);
-            foreach (var view in Views.Where(v => !v.IsDisposed && v.CoreWebView2 != null).Concat(
-                     detachedFinancialViews.Where(v => !v.IsDisposed && v.CoreWebView2 != null)).ToArray())
-            { try { await view.EnsureCoreWebView2Async(WebView2Options.Create(platformEnvironment, accessUser)); } catch { } }
-            // Commit runs only when ClearAsync succeeds, and a failure is shown in the status bar.
-            try { await CollectionSession.ClearAsync(platformEnvironment, accessUser, true); CollectionSession.Commit(); }
-            catch (Exception ex) { status.Text = "浏览器重启失败：" + ex.Message; }
-            foreach (var view in Views.Where(v => !v.IsDisposed).Distinct().ToArray()) {
-                try { await view.EnsureCoreWebView2Async(WebView2Options.Create(platformEnvironment, accessUser)); } catch { } }
-            Restore();
-        }
-
-        /// <summary>
         /// Bumping the generation makes a running tick stop at its next checkpoint. The financial
         /// view's scripts are forgotten before the view is detached and disposed.
         /// </summary>
@@ -461,101 +401,6 @@ namespace Beldetro.Client
             maintenanceGeneration++;
             if (financialView != null) { scripts.Forget(financialView); collectorHost.Controls.Remove(financialView); financialView.Dispose(); financialView = null; }
             foreach (var view in refreshedPages.Keys.Where(v => v.IsDisposed).ToArray()) { refreshedPages.Remove(view); loadingPages.Remove(view); }
-        }
-
-        /// <summary>
-        /// maintenanceRunning keeps ticks from overlapping and is reset in finally, even after an
-        /// early return or an exception.
-        /// </summary>
-        private async Task MaintenanceTick()
-        {
-            if (maintenanceRunning || !MaintenanceAllowed) return;
-            int generation = maintenanceGeneration; string user = accessUser; maintenanceRunning = true;
-            DisableCommentObservers();
-            try
-            {
-                // A financial state that has been abnormal for more than 30 minutes since the last
-                // reconcile escalates to stopped. MinValue means no reconcile yet and never
-                // escalates.
-                if (financialHealth == "异常" && lastFinancialReconcileAt != DateTime.MinValue &&
-                    DateTime.UtcNow - lastFinancialReconcileAt > TimeSpan.FromMinutes(30))
-                    financialHealth = "采集停止";
-                // More than 60 seconds without DOM data wipes all console evidence so stale
-                // samples cannot be mirrored. Resetting the stamp to MinValue prevents another
-                // wipe until new DOM data arrives.
-                if (Collector.LastDomAt != DateTime.MinValue &&
-                    DateTime.UtcNow - Collector.LastDomAt > TimeSpan.FromSeconds(60))
-                { Collector.LastDomAt = DateTime.MinValue; ResetConsoleEvidence(); }
-                // Each awaited step is followed by a staleness check. The source is updated around
-                // each collector completion and page refresh, so later steps see current sources.
-                Comments.Clear(); await PollComments();
-                if (!MaintenanceCurrent(generation, user)) return; await UploadDom();
-                if (!MaintenanceCurrent(generation, user)) return; await UpdateSource();
-                if (!MaintenanceCurrent(generation, user)) return; await Collector.Complete();
-                if (!MaintenanceCurrent(generation, user)) return; await UpdateSource();
-                if (!MaintenanceCurrent(generation, user)) return; await RefreshCollectorPages(DateTime.UtcNow);
-                if (!MaintenanceCurrent(generation, user)) return; await UpdateSource();
-                if (!MaintenanceCurrent(generation, user)) return; await Collector.Complete();
-                if (!MaintenanceCurrent(generation, user)) return; EnsureCommentSource();
-                // No check separates SubmitComments from SubmitHealth, or PollCommands from
-                // SubmitFeedback.
-                await SubmitComments(); await SubmitHealth(); if (!MaintenanceCurrent(generation, user)) return; await PollSpeech();
-                if (!MaintenanceCurrent(generation, user)) return; await PollCommands(); await SubmitFeedback();
-                // Skipped whenever a checkpoint returned early or a step threw.
-                UpdateCollectionHealth();
-            }
-            catch (Exception ex) { Debug.Write("runtime maintenance failed", ex.Message); }
-            finally
-            {
-                maintenanceRunning = false;
-                // Companion items are drained on every exit path, and each one is passed to
-                // XhsRoom.Consider as value and key.
-                if (companion != null)
-                    foreach (var item in companion.Drain()) XhsRoom.Consider(item.Value, item.Key);
-            }
-        }
-
-        /// <summary>
-        /// Handles three kinds of refresh. Tab pages are checked every 30 seconds, base pages
-        /// reload once their last load is at least 5 minutes old, and requested administrative
-        /// pages refresh after 5 minutes.
-        /// </summary>
-        internal async Task RefreshCollectorPages(DateTime now)
-        {
-            if (now - lastTabRefreshAt >= TimeSpan.FromSeconds(30))
-            {
-                // Only entries whose page still shows the tab's own path are kept. Grouping by
-                // view means a view hosting several tabs reloads once.
-                var groups = Collector.TenMinuteTabs.Where(p => { CollectorPage page;
-                    return p.Value != null && Collector.Pages.TryGetValue(p.Value, out page) && SourcePath(page.View) == p.Key; })
-                    .GroupBy(p => Collector.Pages[p.Value].View).ToList();
-                // A view already marked as loading only gets its timestamp renewed; any other view
-                // is marked and reloaded, and the mark is dropped if the reload throws.
-                foreach (var group in groups)
-                    if (loadingPages.ContainsKey(group.Key)) loadingPages[group.Key] = now;
-                    else if (!loadingPages.Remove(group.Key))
-                    {
-                        loadingPages[group.Key] = now;
-                        try { await group.Key.ReloadAsync(); }
-                        catch (Exception ex) { Debug.Write("collector tab refresh failed", ex.Message); loadingPages.Remove(group.Key); }
-                    }
-                // The 30-second timer advances even when reloads fail.
-                lastTabRefreshAt = now;
-            }
-            foreach (var source in Collector.BaseSources.Where(p => Collector.Pages.ContainsKey(p.Value) &&
-                     now - Collector.Pages[p.Value].LoadedAt >= TimeSpan.FromMinutes(5)).ToArray())
-            {
-                var page = Collector.Pages[source.Value];
-                // The page is marked as loading before the reload starts and unmarked if the
-                // reload throws.
-                loadingPages[page.View] = now;
-                try { await page.View.ReloadAsync(); }
-                catch (Exception ex) { Debug.Write("collector page refresh failed", ex.Message); loadingPages.Remove(page.View); }
-            }
-            // The login path is never refreshed this way.
-            foreach (var source in requestedPages.Keys.Where(p => adminURLs.ContainsKey(p) &&
-                     p != "/mpa/account/login" && now - adminURLs[p].At >= TimeSpan.FromMinutes(5)).ToArray())
-                await Collector.RefreshAdministrativeTab(source);
         }
     }
 }

@@ -69,7 +69,7 @@ namespace Beldetro.Client
         /// Reads the room from room_id or live_room_id. If both keys are present, a key repeats, or
         /// the value is not 5 to 40 digits, the result is empty, which callers treat as no room.
         /// </summary>
-        private static string RoomIn(Uri uri)
+        internal static string RoomIn(Uri uri)
         {
             var values = new List<string>();
             foreach (var item in uri.Query.TrimStart('?').Split('&'))
