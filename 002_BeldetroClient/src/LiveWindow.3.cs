@@ -42,7 +42,7 @@ namespace Beldetro.Client
             {
                 status.Text = "初始化未完成，可关闭后重试：" + exc.GetType().Name;
                 ClearCapture("客户端初始化未完成");
-                if (UpdateToken != null) { closeApproved = true; Close(); }
+                if (UpdateToken != null) { closeApproved = true; Enabled = true; Close(); }
             }
         }
 
@@ -88,7 +88,9 @@ namespace Beldetro.Client
                     }
                     else
                     {
-                        closeApproved = true; Close();
+                        // Mono drops a close request for a disabled window, so the hidden
+                        // window is enabled first; it stays unseen at opacity 0.
+                        closeApproved = true; Enabled = true; Close();
                     }
                     return;
                 }
@@ -96,7 +98,7 @@ namespace Beldetro.Client
             }
             // Reached on abort, on the 65-second timeout or on disposal, polling every 100 ms
             // until then.
-            closeApproved = true; Close();
+            closeApproved = true; Enabled = true; Close();
         }
 
         internal async Task<bool> SafeForAutomaticUpdate()
