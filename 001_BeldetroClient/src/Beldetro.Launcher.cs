@@ -49,8 +49,8 @@ namespace Beldetro.Client {
             string n = Path.GetFileName(proposed ?? ""); foreach (char c in Path.GetInvalidFileNameChars()) n = n.Replace(c, '_');
             // Windows ignores trailing dots and spaces, so they are trimmed; a name left empty
             // falls back to a default export name.
-            string stem = n.Trim().TrimEnd('.'); if (stem.Length == 0) stem = "云木导出文件";
-            string upper = Path.GetFileNameWithoutExtension(stem).ToUpperInvariant();
+            string stem = n.Trim().TrimEnd('.', ' '); if (stem.Length == 0) stem = "云木导出文件";
+            string upper = stem.Split('.')[0].ToUpperInvariant();
             // Reserved device names get an underscore prefix whatever their extension, so
             // "nul.txt" becomes "_nul.txt" and "COM1.csv" becomes "_COM1.csv".
             if (upper == "CON" || upper == "PRN" || upper == "AUX" || upper == "NUL" || Regex.IsMatch(upper, "^(COM|LPT)[0-9]$")) stem = "_" + stem;

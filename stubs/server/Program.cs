@@ -266,7 +266,7 @@ sealed class Stub
             Record("platform-login", new JsonObject { ["host"] = host, ["account"] = acc, ["ok"] = ok }, "browser");
             if (!ok) { c.Response.Redirect("/mpa/account/login?error=1&next=" + Uri.EscapeDataString(next ?? "")); return; }
             string sid = Guid.NewGuid().ToString("N"); platform[sid] = acc;
-            c.Response.Cookies.Append("plat_sid", sid, new CookieOptions { Path = "/", HttpOnly = true, Secure = true, SameSite = SameSiteMode.Lax, Domain = host.EndsWith(".jinritemai.com") ? ".jinritemai.com" : null });
+            c.Response.Cookies.Append("plat_sid", sid, new CookieOptions { Path = "/", MaxAge = TimeSpan.FromDays(30), HttpOnly = true, Secure = true, SameSite = SameSiteMode.Lax, Domain = host.EndsWith(".jinritemai.com") ? ".jinritemai.com" : null });
             bool safe = next != null && (Regex.IsMatch(next, "^/(?!/)") || Regex.IsMatch(next, "^https://(buyin|compass)\\.jinritemai\\.com/"));
             c.Response.Redirect(safe ? next : "/dashboard/live/control"); return;
         }
