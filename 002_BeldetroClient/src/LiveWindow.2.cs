@@ -184,7 +184,7 @@ internal string ActiveCommentPath{get;private set;}
     /// </summary>
     bool AssistMode;
     readonly HashSet<WebView2> assistRunning=new HashSet<WebView2>();
-    List<WebView2> ActiveBackgroundSources()=>backgroundTabs.Keys.Where(v=>!v.IsDisposed&&v.CoreWebView2!=null&&IsCapturePage(v.CoreWebView2.Source)).ToList();
+    List<WebView2> ActiveBackgroundSources()=>Sources.Where(backgroundTabs.ContainsKey).ToList();
     WebView2[] Sources=>Views.Where(v=>!v.IsDisposed&&v.CoreWebView2!=null&&IsCapturePage(v.CoreWebView2.Source)).ToArray();
     string[] candidateRooms=>orderSources.Values.Where(r=>Equals(r["live"],true)).Select(r=>Convert.ToString(r["room_id"])).ToArray();
     int assistCandidateCount=>candidateRooms.Length;
