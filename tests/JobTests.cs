@@ -77,6 +77,9 @@ public class JobTests
         Until(() => Math.Abs(d.Ui(() => v.ZoomFactor) - 1.2) < 0.01, 10, "zoom in with Ctrl+plus");
         d.Key(v, Keys.Control | Keys.D0);
         Until(() => d.Ui(() => v.ZoomFactor) == 1, 10, "Ctrl+0");
+        d.Ui(() => W.Business.ShowEmbeddedTools(true));
+        Assert.True(d.Ui(() => F<ToolStrip>(W.Business, "tools").Visible));
+        d.Ui(() => W.Business.ShowEmbeddedTools(false));
     }
 
     [Fact]

@@ -216,7 +216,7 @@ namespace Beldetro.Client {
             Browser.Dispose(); Dispose();
         }
 
-        internal void ShowEmbeddedTools(bool visible) { tools.Visible=false; }
+        internal void ShowEmbeddedTools(bool visible) { tools.Visible=visible; }
         internal void PrintCurrent(){ if(Ready){ this.PrinterUsed=true; Browser.CoreWebView2.ShowPrintUI(CoreWebView2PrintDialogKind.System);} }
         internal void ShowDownloads(){ if(Ready) Browser.CoreWebView2.OpenDefaultDownloadDialog(); }
         /// <summary>
