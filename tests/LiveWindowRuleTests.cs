@@ -225,7 +225,7 @@ public class LiveWindowRuleTests
         Times("idleStarted")[view] = DateTime.UtcNow.AddSeconds(-21);
         End("idle", Other);
         Assert.Equal(Room, SourceRoom());
-        End("live"); End("idle");
+        End("live"); End("idle"); End("idle");
         Assert.Equal(Room, SourceRoom());
         End("unrecognized"); End("idle"); End("idle");
         Assert.Equal(Room, SourceRoom());
