@@ -66,7 +66,7 @@ internal sealed partial class LiveWindow : Form {
         var user = accessUser;
         // This snapshot is taken before the pages are removed. It keeps each page's URL,
         // selection, hidden state and collector role so the pages can be rebuilt the same way.
-        var requested = Views.Where(v => requestedPages.ContainsKey(v)).Select(v => new { url = requestedPages[v], selected = ReferenceEquals(v, Current), hidden = backgroundTabs.ContainsKey(v), collector = sourceTargets.ContainsKey(v) }).ToArray();
+        var requested = Views.Where(v => requestedPages.ContainsKey(v)).Select(v => new { url = requestedPages[v], selected = ReferenceEquals(v, Current), hidden = backgroundTabs.ContainsKey(v), collector = sourceTargets.ContainsKey(v) }).ToList();
         var exited = platformExited.Task;
         try {
             // Once the browser budget is spent, every page is removed and automatic capture is
@@ -87,12 +87,13 @@ internal sealed partial class LiveWindow : Form {
                 await Task.Delay(attempt == 0 ? 1000 : 3000);
                 if (IsDisposed || !LiveAllowed || user != accessUser || generation != maintenanceGeneration) return;
                 var all = true;
-                foreach (var page in requested) {
+                foreach (var page in requested.ToArray()) {
                     try {
                         var view = await AddPlatform(page.url, page.selected, page.hidden);
                         // Restores collector registration, which the new view would not otherwise
-                        // have.
+                        // have. A rebuilt page is not added again on the next attempt.
                         if (page.collector) sourceTargets[view] = page.url;
+                        requested.Remove(page);
                     }
                     catch (Exception ex) { all = false; status.Text = "浏览器重启失败：" + ex.Message; foreach (var broken in Views.Where(v => v.IsDisposed || v.CoreWebView2 == null).ToArray()) RemoveBrokenPage(broken); }
                 }
@@ -152,7 +153,7 @@ internal sealed partial class LiveWindow : Form {
         }
         // The financial view follows the same refresh schedule, but it is always treated as
         // allowed and not loading.
-        if (financialView != null && !financialView.IsDisposed && !financialBusy && CollectorSchedule.RefreshDue(now, financialViewRefreshed, true, false)) { financialViewRefreshed = now; financialView.CoreWebView2.Reload(); }
+        if (financialView != null && !financialView.IsDisposed && financialView.CoreWebView2 != null && !financialBusy && CollectorSchedule.RefreshDue(now, financialViewRefreshed, true, false)) { financialViewRefreshed = now; financialView.CoreWebView2.Reload(); }
         foreach (var v in sourceTargets.Keys.Where(backgroundTabs.ContainsKey).ToArray()) await RestoreCollectionTarget(v);
     }
 }
