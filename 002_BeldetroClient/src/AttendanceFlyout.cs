@@ -144,11 +144,12 @@ namespace Beldetro.Client {
         internal async Task<bool> Open() {
             if (opening || !available || !owner.LiveAllowed || !mainBusiness.Ready) return false;
             opening = true;
+            ClientWindow embedded = null;
             try {
                 if (!Attached) {
                     Client = new ClientWindow(mainBusiness.BusinessOrigin, Path.Combine(mainBusiness.ProfileFolder, "WebView2"), isPopup: true);
                     Client.EmbedForLive(content);
-                    var embedded = Client;
+                    embedded = Client;
                     // Reuses the main browser's environment. Availability can change during this
                     // await, hence the checks that follow.
                     await embedded.Initialize(mainBusiness.Browser.CoreWebView2.Environment, navigate: false);
@@ -168,9 +169,10 @@ namespace Beldetro.Client {
                 card.Show(); card.BringToFront(); Client.Show();
                 return true;
             } catch {
-                // A client that never became ready, or was disposed, is dropped so the next Open
-                // builds a fresh one; a ready client is kept.
-                if (Client != null && (!Client.Ready || Client.IsDisposed)) { var failed = Client; Client = null; failed.DiscardEmbedded(); }
+                // A client that never became ready, was disposed or was made by this failed open is
+                // dropped so the next Open builds and navigates a fresh one; a ready client from an
+                // earlier open is kept.
+                if (Client != null && (!Client.Ready || Client.IsDisposed || Client == embedded)) { var failed = Client; Client = null; failed.DiscardEmbedded(); }
                 return false;
             }
             finally { opening = false; }
