@@ -138,7 +138,7 @@ namespace Beldetro.Client
                     status.Text = "正在提交、下载或采集，请稍后再点“更新并重启”。";
                     return false;
                 }
-                foreach (var view in Views) if (view.CoreWebView2 != null && !await CanLeavePlatform(view)) return false;
+                foreach (var view in Views.ToArray()) if (view.CoreWebView2 != null && !await CanLeavePlatform(view)) return false;
                 if (!await Attendance.CanLeave() || !await Business.CanLeaveEmbedded()) return false;
                 // Input is blocked while Prepare runs, and the window is enabled again even if
                 // Prepare throws.

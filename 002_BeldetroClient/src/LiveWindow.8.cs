@@ -68,7 +68,7 @@ namespace Beldetro.Client
             try
             {
                 // Any refusal leaves the window open, and the finally block resets exitRequested.
-                foreach(var view in Views)if(view.CoreWebView2!=null&&!await CanLeavePlatform(view))return;
+                foreach(var view in Views.ToArray())if(view.CoreWebView2!=null&&!await CanLeavePlatform(view))return;
                 if(!await Attendance.CanLeave())return;
                 if(!await Business.CanLeaveEmbedded())return;
                 if(!await ConfirmCloseCapture())return;
