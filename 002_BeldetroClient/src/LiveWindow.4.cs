@@ -3,7 +3,8 @@
  * re-reading the account's permissions through an injected page script. The permission result
  * gates live operations, resumes collector capture and serves attendance or assistant requests
  * raised by the page. RefreshAccess runs one call at a time through accessPending, and it drops
- * its result if accessRevision or the page source changed while it awaited.
+ * its result if accessRevision or the page source changed while it awaited; a moved revision
+ * reads again.
  * EnsurePlatformEnvironment builds the separate WebView2 environment for platform tabs only while
  * live access is granted. WebPage limits each tab's navigations to platform sites and clears
  * per-view state whenever a navigation starts.
@@ -87,7 +88,8 @@ namespace Beldetro.Client
         }
         async Task RefreshAccess()
         {
-            // A call made while another refresh is pending is dropped, not queued.
+            // A call made while another refresh is pending is dropped, not queued; the pending one
+            // reads again when the account revision moved meanwhile.
             if (IsDisposed || accessPending || !Business.Ready || !Policy.IsBusiness(Business.Browser.CoreWebView2.Source, Business.BusinessOrigin)) return;
             accessPending = true;
             int revision = accessRevision;
@@ -165,7 +167,7 @@ namespace Beldetro.Client
                 // The exception type name is shown to help tell failures apart.
                 status.Text = "账号状态尚未读取，请刷新工作台。（" + error.GetType().Name + "）";
             }
-            finally { accessPending = false; }
+            finally { accessPending = false; if (revision != accessRevision && !IsDisposed) await RefreshAccess(); }
         }
         async Task EnsurePlatformEnvironment()
         {
