@@ -113,7 +113,7 @@ namespace Beldetro.Client {
                     // of closing the window.
                     if (await Prepare(true)) { if (IdleMilliseconds() >= 300000 && await owner.SafeForAutomaticUpdate() && IdleMilliseconds() >= 300000) owner.CloseForAutomaticUpdate(); else CancelHandoff(); }
                 }
-            } catch { } finally { ticking = false; }
+            } catch { if (handingOff) CancelHandoff(); } finally { ticking = false; }
         }
         internal async Task<bool> Prepare(bool restart) {
             // Setting handingOff makes Check, Tick and further Prepare calls return early until
