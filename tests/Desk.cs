@@ -70,7 +70,7 @@ public sealed class Desk : IDisposable
         // An installed copy: the launcher's folder layout under a LocalApplicationData of its own.
         string inst = Path.Combine(Root, "inst"), dir = Path.Combine(inst, "Programs", "BeldetroWorkspace", Policy.Version);
         Directory.CreateDirectory(dir);
-        foreach (var f in Directory.GetFiles(Path.Combine(Repo, "002_BeldetroClient", "bin", "Release", "net48"))) Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+        foreach (var f in Directory.GetFiles(Path.Combine(Repo, "Beldetro.Client", "bin", "Release", "net48"))) Copy(f, Path.Combine(dir, Path.GetFileName(f)));
         Start(Path.Combine(dir, "云木工作台.exe"), inst);
         thread = new Thread(() => { PostHere(); W = new LiveWindow(Origin); Application.Run(W); });
         thread.SetApartmentState(ApartmentState.STA); thread.IsBackground = true; thread.Start();

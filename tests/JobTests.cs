@@ -502,7 +502,7 @@ public class LauncherJobTests
     {
         Directory.CreateDirectory(Folder(""));
         File.WriteAllText(Path.Combine(Folder(""), "current.json"), Json.Serialize(new { version, previous }));
-        return Desk.Start(Path.Combine(RepoRoot(), "001_BeldetroClient", "bin", "Release", "net48", "Beldetro.Launcher.exe"), home);
+        return Desk.Start(Path.Combine(RepoRoot(), "Beldetro.Launcher", "bin", "Release", "net48", "Beldetro.Launcher.exe"), home);
     }
 
     [Fact]
