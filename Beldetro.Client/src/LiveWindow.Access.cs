@@ -189,13 +189,13 @@ namespace Beldetro.Client
             // capture continues off-screen.
             options.AdditionalBrowserArguments = "--disable-background-timer-throttling --disable-renderer-backgrounding --disable-backgrounding-occluded-windows";
             platformEnvironment = await CoreWebView2Environment.CreateAsync(null, platformProfile, options);
-            platformEnvironment.BrowserProcessExited += kq;
+            platformEnvironment.BrowserProcessExited += OnPlatformBrowserExited;
             if (!LiveAllowed || identity != accessUser) throw new InvalidOperationException("账号已切换");
         }
         /// <summary>
         /// The exit signal RecoverBrowserPages waits for; it arms a fresh one itself.
         /// </summary>
-        void kq(object sender, CoreWebView2BrowserProcessExitedEventArgs e) { platformExited.TrySetResult(true); }
+        void OnPlatformBrowserExited(object sender, CoreWebView2BrowserProcessExitedEventArgs e) { platformExited.TrySetResult(true); }
         sealed partial class WebPage
         {
             public WebView2 view;
@@ -218,7 +218,7 @@ namespace Beldetro.Client
                 // For the visible tab, epoch advances and the capture display is cleared as well.
                 if (view == owner.Current) { owner.epoch++; owner.ClearCapture("页面切换中…"); }
             }
-            public void OnDocumentTitleChanged(object param0, object param1)
+            public void OnDocumentTitleChanged(object sender, object e)
             {
                 string title = core.DocumentTitle;
                 // A blank title falls back to the default label. A title of 25 characters shows

@@ -125,7 +125,7 @@ namespace Beldetro.Client
                 }
                 catch { status.Text = "页面已切换，请点击直播助手重新读取。"; }
             };
-            core.FrameNavigationStarting += kr;
+            core.FrameNavigationStarting += OnFrameNavigationStarting;
             core.NavigationCompleted += async delegate(object sender, CoreWebView2NavigationCompletedEventArgs e)
             {
                 if (IsDisposed || view.IsDisposed) return;
@@ -172,9 +172,9 @@ namespace Beldetro.Client
                 catch (Exception ex) { status.Text = "新页面未打开：" + ex.GetType().Name; }
                 finally { deferral.Complete(); }
             };
-            core.DownloadStarting += ks;
-            core.LaunchingExternalUriScheme += kt;
-            core.ServerCertificateErrorDetected += ku;
+            core.DownloadStarting += OnDownloadStarting;
+            core.LaunchingExternalUriScheme += OnLaunchingExternalUriScheme;
+            core.ServerCertificateErrorDetected += OnServerCertificateErrorDetected;
             core.ProcessFailed += async delegate(object sender, CoreWebView2ProcessFailedEventArgs e)
             {
                 // Recovery runs per view; if it throws, a status message is shown instead, unless
@@ -284,9 +284,9 @@ namespace Beldetro.Client
         /// <summary>
         /// Frames follow the tab's rule, plus about:blank and about:srcdoc; blocked loads are counted.
         /// </summary>
-        void kr(object sender, CoreWebView2NavigationStartingEventArgs e) { if (!IsPlatform(e.Uri) && e.Uri != "about:blank" && e.Uri != "about:srcdoc") { e.Cancel = true; BlockedNavigations++; } }
-        void ks(object sender, CoreWebView2DownloadStartingEventArgs e) { e.Cancel = true; }
-        void kt(object sender, CoreWebView2LaunchingExternalUriSchemeEventArgs e) { e.Cancel = true; }
-        void ku(object sender, CoreWebView2ServerCertificateErrorDetectedEventArgs e) { e.Action = CoreWebView2ServerCertificateErrorAction.Cancel; }
+        void OnFrameNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e) { if (!IsPlatform(e.Uri) && e.Uri != "about:blank" && e.Uri != "about:srcdoc") { e.Cancel = true; BlockedNavigations++; } }
+        void OnDownloadStarting(object sender, CoreWebView2DownloadStartingEventArgs e) { e.Cancel = true; }
+        void OnLaunchingExternalUriScheme(object sender, CoreWebView2LaunchingExternalUriSchemeEventArgs e) { e.Cancel = true; }
+        void OnServerCertificateErrorDetected(object sender, CoreWebView2ServerCertificateErrorDetectedEventArgs e) { e.Action = CoreWebView2ServerCertificateErrorAction.Cancel; }
     }
 }
