@@ -470,7 +470,7 @@ public class JobTests
         d.Paired();
         d.Later(() => W.Close());
         Until(() => d.Ui(() => !W.Visible && !W.IsDisposed), 10, "the window hidden");
-        var open = d.Ui(() => F<NotifyIcon>(W, "reminder").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "打开"));
+        var open = d.Ui(() => F<NotifyIcon>(W, "trayIcon").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "打开"));
         d.Later(() => open.PerformClick());
         Until(() => d.Ui(() => W.Visible), 10, "the window restored from the tray");
         d.Press("退出");

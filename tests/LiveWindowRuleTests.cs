@@ -32,7 +32,7 @@ public class LiveWindowRuleTests
         ExceptionDispatchInfo error = null;
         var t = new Thread(() =>
         {
-            try { using (w = new LiveWindow("http://127.0.0.1:1")) using (view = new WebView2()) try { body(); } finally { D<NotifyIcon>("reminder").Dispose(); w.Collector.Dispose(); } }
+            try { using (w = new LiveWindow("http://127.0.0.1:1")) using (view = new WebView2()) try { body(); } finally { D<NotifyIcon>("trayIcon").Dispose(); w.Collector.Dispose(); } }
             catch (Exception e) { error = ExceptionDispatchInfo.Capture(e is TargetInvocationException ? e.InnerException : e); }
         });
         t.SetApartmentState(ApartmentState.STA); t.Start(); t.Join();

@@ -132,7 +132,7 @@ namespace Beldetro.Client
                     var data = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(f, Encoding.UTF8));
                     // A second staleness check on the stored captured_at. A file that cannot be
                     // read or parsed throws and aborts the whole flush with the generic message.
-                    var ack = DateTimeOffset.Parse(Convert.ToString(data["captured_at"]), CultureInfo.InvariantCulture); if (ack < DateTimeOffset.UtcNow.AddDays(-8).AddMinutes(1)) { discarded = true; continue; } envelopes.Add(new KeyValuePair<string, Dictionary<string, object>>(f, data));
+                    var captured = DateTimeOffset.Parse(Convert.ToString(data["captured_at"]), CultureInfo.InvariantCulture); if (captured < DateTimeOffset.UtcNow.AddDays(-8).AddMinutes(1)) { discarded = true; continue; } envelopes.Add(new KeyValuePair<string, Dictionary<string, object>>(f, data));
                 }
                 if (envelopes.Count > 0) {
                     var res = await Post("samples", new { samples = envelopes.OrderByDescending(x => Convert.ToString(x.Value["captured_at"])).Take(50).Select(x => x.Value).ToArray() }, Convert.ToString(config["token"]));

@@ -72,7 +72,7 @@ if(!ids.Contains(id)&&seen.Add(id)){string key=json.Serialize(new[]{room,nick,bo
 if(ids.Count+fresh.Count>100000)throw new InvalidOperationException("评论待传已满，原记录保留，请恢复连接。");
 // The UTC timestamp prefix lets Flush sort files by age. ready is stored as false and replaced at
 // upload time.
-if(fresh.Count>0){var item=new Dictionary<string,object>{{"source_id",sourceId},{"source_path",path},{"room_id",room},{"ready",false},{"events",fresh.ToArray()}};string name=DateTime.UtcNow.ToString("yyyyMMddHHmmssfff",CultureInfo.InvariantCulture)+"-"+Guid.NewGuid().ToString("N")+".comments";Atomic(Path.Combine(root,name),ProtectedData.Protect(Encoding.UTF8.GetBytes(json.Serialize(item)),null,DataProtectionScope.CurrentUser));foreach(var row in fresh)ids.Add(Text(row,"event_id"));foreach(var item2 in batchMirrors)mirrors[item2.Key]=item2.Value;foreach(string key in mirrors.Where(x=>DateTime.UtcNow-x.Value.Item2>TimeSpan.FromSeconds(5)).Select(x=>x.Key).ToArray())mirrors.Remove(key);}
+if(fresh.Count>0){var item=new Dictionary<string,object>{{"source_id",sourceId},{"source_path",path},{"room_id",room},{"ready",false},{"events",fresh.ToArray()}};string name=DateTime.UtcNow.ToString("yyyyMMddHHmmssfff",CultureInfo.InvariantCulture)+"-"+Guid.NewGuid().ToString("N")+".comments";Atomic(Path.Combine(root,name),ProtectedData.Protect(Encoding.UTF8.GetBytes(json.Serialize(item)),null,DataProtectionScope.CurrentUser));foreach(var row in fresh)ids.Add(Text(row,"event_id"));foreach(var pair in batchMirrors)mirrors[pair.Key]=pair.Value;foreach(string key in mirrors.Where(x=>DateTime.UtcNow-x.Value.Item2>TimeSpan.FromSeconds(5)).Select(x=>x.Key).ToArray())mirrors.Remove(key);}
 return received.ToArray();
 }
 internal void Health(string room,string path,bool ready){

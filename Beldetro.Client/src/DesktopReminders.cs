@@ -65,8 +65,8 @@ internal sealed class DesktopReminders : IDisposable {
  void Record(string user,List<Dictionary<string,object>> rows,List<Dictionary<string,object>> active){
   // New versions are merged in, then the map is cut down to keys still in the active list, so
   // handled items are dropped.
-  Dictionary<string,string> timestamp=Seen(user);foreach(var r in rows)timestamp[Text(r,"key")]=Text(r,"version");var kept=new Dictionary<string,string>();
-  foreach(var r in active){string old;if(timestamp.TryGetValue(Text(r,"key"),out old))kept[Text(r,"key")]=old;}
+  Dictionary<string,string> versions=Seen(user);foreach(var r in rows)versions[Text(r,"key")]=Text(r,"version");var kept=new Dictionary<string,string>();
+  foreach(var r in active){string old;if(versions.TryGetValue(Text(r,"key"),out old))kept[Text(r,"key")]=old;}
   // Writing to a temp file and then replacing keeps a half-written file from replacing the saved
   // map; write errors are ignored and the in-memory map stays.
   seen[user]=kept;try{string path=PathFor(user,".json"),temp=path+".tmp";File.WriteAllText(temp,json.Serialize(kept),Encoding.UTF8);if(File.Exists(path))File.Replace(temp,path,null);else File.Move(temp,path);}catch{}}

@@ -66,7 +66,7 @@ namespace Beldetro.Client {
                 if ((state != "live" && state != "idle" && state != "needs_login" && state != "unrecognized") || !(data["metrics"] is Dictionary<string, object>)) return;
                 // Mirror views only refresh the overlay and never queue a sample.
                 if (VisibleConsoleMirror(view)) {
-                    data = PrepareMirrorComments(view, data);
+                    data = PrepareMirrorSample(view, data);
                     try { await PublishAssist(view, data); } catch {}
                     return;
                 }
@@ -99,9 +99,9 @@ namespace Beldetro.Client {
             if (target == null || target.IsDisposed || target.CoreWebView2 == null || assistScript == null || SourcePath(target) != "/dashboard/live/control" || backgroundTabs.ContainsKey(target)) return;
             try {
                 target.ZoomFactor = 1;
-                string hard = assistScript; bool show = Object.ReferenceEquals(requestedAssist, target);
-                if(show) hard = hard + "\n;!!window.BeldetroLiveAssist&&(window.BeldetroLiveAssist.show(),true);";
-                string result = await ReadPage(target, hard);
+                string script = assistScript; bool show = Object.ReferenceEquals(requestedAssist, target);
+                if(show) script = script + "\n;!!window.BeldetroLiveAssist&&(window.BeldetroLiveAssist.show(),true);";
+                string result = await ReadPage(target, script);
                 // The request is cleared only when show reported true and the view is still the
                 // requested one, so a failed show is retried on the next pass.
                 if(show && result == "true" && Object.ReferenceEquals(requestedAssist, target)) requestedAssist = null;

@@ -4,7 +4,7 @@
  * from each known capture page. It ranks the accepted snapshots to pick one active comment view,
  * passes every snapshot to Collector.Comments.Receive, then acknowledges the returned entries back
  * into each page and tells the page whether it is selected. The fields activeCommentView and
- * ActiveCommentPath are shared with CollectComments, which clears them and deselects every page.
+ * ActiveCommentPath are shared with DeselectCommentPages, which clears them and deselects every page.
  * CollectLiveRooms fills the labels from the first accepted source and sends the same sample to
  * fresh control tabs.
  */
@@ -31,7 +31,7 @@ namespace Beldetro.Client
         /// Runs fire-and-forget. Every page is told it is not selected, and a failure on one view
         /// is swallowed so the remaining views are still reached.
         /// </summary>
-        public async void CollectComments()
+        public async void DeselectCommentPages()
         {
             ActiveCommentPath = "";
             activeCommentView = null;
@@ -123,7 +123,7 @@ namespace Beldetro.Client
                     }
                     catch (Exception error) { Collector.Comments.Error = error is InvalidOperationException ? error.Message : "评论未保存，页面缓存保留，将重试。"; }
                 }
-                // MaintainSources runs on every poll for as long as no comment source is
+                // RememberSourceRoom runs on every poll for as long as no comment source is
                 // available.
                 if (commentUnavailableSince != DateTime.MinValue) await RememberSourceRoom();
             }

@@ -1,7 +1,7 @@
 /*
  * Tracks each console page's live, idle or ended evidence, chooses which page's state is mirrored
  * to the collector, and holds the checks that gate maintenance and page recovery.
- * PrepareMirrorComments passes every console sample through identity, state and comment-room
+ * PrepareMirrorSample passes every console sample through identity, state and comment-room
  * steps, then stores it in mirrorConsoleSources and consoleSamples. ReconcileMirrorRoom later
  * picks one fresh sample, and QueueMirrorStatus enqueues it at most once per observation time.
  * Many dictionaries keyed by the WebView2 instance share this state, so ClearConsoleEvidence and
@@ -87,7 +87,7 @@ namespace Beldetro.Client
         /// sample must be stored only after it runs. SuppressEndedRoom must also follow
         /// ApplyConsoleIdentity, because only then is room_id the official one.
         /// </summary>
-        private Dictionary<string, object> PrepareMirrorComments(
+        private Dictionary<string, object> PrepareMirrorSample(
             Microsoft.Web.WebView2.WinForms.WebView2 view,
             Dictionary<string, object> data)
         {

@@ -63,7 +63,7 @@ string token=Guid.NewGuid().ToString("N"),source=view.CoreWebView2.Source;
 string script="(()=>{if(location.origin!=='https://compass.jinritemai.com')return false;\nconst token=TOKEN,room=ROOM;window.__beldetroFinancialRead={token,phase:'pending'};\n(async()=>{const get=async path=>{const abort=new AbortController(),t=setTimeout(()=>abort.abort(),8000);try{const r=await fetch(path,{credentials:'same-origin',cache:'no-store',redirect:'error',signal:abort.signal});if(!r.ok)throw Error('http');const raw=await r.text();if(raw.length>131072)throw Error('large');return raw;}finally{clearTimeout(t);}};\nconst base='/compass_api/author/live/live_screen/';\nconst values=await Promise.all([get(base+'live_base_info?room_id='+room),get(base+'core_data?room_id='+room+'&index_selected=stat_cost,real_refund_amt')]);\nif(window.__beldetroFinancialRead?.token===token)window.__beldetroFinancialRead={token,phase:'ready',identity:values[0],totals:values[1]};\n})().catch(()=>{if(window.__beldetroFinancialRead?.token===token)window.__beldetroFinancialRead={token,phase:'failed'};});return true;})()"
 .Replace("TOKEN",json.Serialize(token)).Replace("ROOM",json.Serialize(room));
 // Only "true" means the script started, so anything else returns null.
-string appraisal=await ReadPage(view,script);if(appraisal!="true")return null;
+string started=await ReadPage(view,script);if(started!="true")return null;
 var deadline=DateTime.UtcNow.AddSeconds(12);
 // Polls every 200 ms for up to 12 s.
 while(DateTime.UtcNow<deadline&&MaintenanceCurrent(generation,user)&&!view.IsDisposed&&view.CoreWebView2.Source==source){
@@ -97,18 +97,18 @@ string room=Convert.ToString(job["room_id"]),started=Convert.ToString(job["start
 if(!Regex.IsMatch(room,@"^\d{5,40}$"))throw new InvalidDataException();
 Collector.Finance.Progress="退款补采 "+done+"/"+jobs.Length;
 if(!await EnsureFinancialPage(room,generation,user))throw new InvalidOperationException("请登录抖音罗盘后继续补采");
-var appraisal=await ReadEndedRoom(room,generation,user);
+var reading=await ReadEndedRoom(room,generation,user);
 if(!MaintenanceCurrent(generation,user))return;
 // The state stays "unavailable" unless parsing succeeds (empty), the start time differs
 // ("identity") or the room has not ended ("live"). Any non-empty state counts as pending.
 string state="unavailable",ended="";
 var financial=new Dictionary<string,object>();
-if(appraisal!=null&&Convert.ToString(appraisal["phase"])=="ready"){
-string app="https://compass.jinritemai.com/screen/live/talent?live_room_id="+room;
+if(reading!=null&&Convert.ToString(reading["phase"])=="ready"){
+string page="https://compass.jinritemai.com/screen/live/talent?live_room_id="+room;
 string api="https://compass.jinritemai.com/compass_api/author/live/live_screen/";
 var metrics=new ScreenMetrics();
-bool identity=metrics.Observe(app,api+"live_base_info?room_id="+room,Convert.ToString(appraisal["identity"]));
-bool totals=metrics.Observe(app,api+"core_data?room_id="+room,Convert.ToString(appraisal["totals"]));
+bool identity=metrics.Observe(page,api+"live_base_info?room_id="+room,Convert.ToString(reading["identity"]));
+bool totals=metrics.Observe(page,api+"core_data?room_id="+room,Convert.ToString(reading["totals"]));
 var read=metrics.EndedFinancial(room,started);
 if(identity&&totals&&read!=null){financial=read;ended=metrics.EndedAt;state="";hits++;}
 else if(identity&&metrics.Started!=started)state="identity";

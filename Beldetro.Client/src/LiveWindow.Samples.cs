@@ -64,7 +64,7 @@ internal sealed partial class LiveWindow : Form {
     /// one: idle reads at 0s, 10s and 25s end it at 25s. The shift is not closed; staff only get a
     /// reminder.
     /// </summary>
-    void CheckEnd(WebView2 view,Dictionary<string,object> data){if(Convert.ToString(data["path"])!="/dashboard/live/control")return;string state=Convert.ToString(data["state"]),room=Convert.ToString(data["room_id"]);if(state=="live"&&!RoomEnding(room)){lastLiveRoom[view]=room;idleReads[view]=0;idleStarted.Remove(view);if(Regex.IsMatch(room??"",@"^\d{5,40}$")&&sourceRoom!=room){if(sourceRoom.Length>0)endedRooms.Add(sourceRoom);sourceRoom=room;sourceRoomAt=DateTime.UtcNow;commentUnavailableSince=DateTime.MinValue;}}else if(state=="idle"&&lastLiveRoom.ContainsKey(view)){if(room!=lastLiveRoom[view])return;if(!idleStarted.TryGetValue(view,out var start))idleStarted[view]=start=DateTime.UtcNow;idleReads[view]=idleReads.ContainsKey(view)?idleReads[view]+1:1;bool fresh=idleReads[view]>=2&&DateTime.UtcNow-start>=TimeSpan.FromSeconds(20);if(fresh){bool current=lastLiveRoom[view]==sourceRoom;lastLiveRoom.Remove(view);endedRooms.Add(room);if(current){sourceRoom="";status.Text="检测到直播结束，请核对本班下播打卡。";reminder.ShowBalloonTip(10000,"直播已结束，请核对下播打卡","Beldetro不会自动结束班次，请在本班打卡中确认。", ToolTipIcon.Info);}}}else{idleReads[view]=0;idleStarted.Remove(view);}}
+    void CheckEnd(WebView2 view,Dictionary<string,object> data){if(Convert.ToString(data["path"])!="/dashboard/live/control")return;string state=Convert.ToString(data["state"]),room=Convert.ToString(data["room_id"]);if(state=="live"&&!RoomEnding(room)){lastLiveRoom[view]=room;idleReads[view]=0;idleStarted.Remove(view);if(Regex.IsMatch(room??"",@"^\d{5,40}$")&&sourceRoom!=room){if(sourceRoom.Length>0)endedRooms.Add(sourceRoom);sourceRoom=room;sourceRoomAt=DateTime.UtcNow;commentUnavailableSince=DateTime.MinValue;}}else if(state=="idle"&&lastLiveRoom.ContainsKey(view)){if(room!=lastLiveRoom[view])return;if(!idleStarted.TryGetValue(view,out var start))idleStarted[view]=start=DateTime.UtcNow;idleReads[view]=idleReads.ContainsKey(view)?idleReads[view]+1:1;bool fresh=idleReads[view]>=2&&DateTime.UtcNow-start>=TimeSpan.FromSeconds(20);if(fresh){bool current=lastLiveRoom[view]==sourceRoom;lastLiveRoom.Remove(view);endedRooms.Add(room);if(current){sourceRoom="";status.Text="检测到直播结束，请核对本班下播打卡。";trayIcon.ShowBalloonTip(10000,"直播已结束，请核对下播打卡","Beldetro不会自动结束班次，请在本班打卡中确认。", ToolTipIcon.Info);}}}else{idleReads[view]=0;idleStarted.Remove(view);}}
     /// <summary>
     /// Iterates over a copy because backgroundTabs is modified inside the loop. Every per-view map
     /// is cleared before the view and its tab page are disposed.
@@ -75,7 +75,7 @@ internal sealed partial class LiveWindow : Form {
     /// without them. A room that is ending is reported as idle with an empty room. Health
     /// is blank when there is no source room. Every exception is caught and ignored.
     /// </summary>
-    async Task PublishStatus(){try{var p=await token.FreshCredentials();if(p==null)return;var r=await Collector.Publish();var state=RoomEnding(sourceRoom)?"idle":PlatformState;await token.Status(p,state,state=="idle"?"":sourceRoom,sourceRoom.Length==0?"":CollectionHealth,AssistMode?ActiveBackgroundSources().Count:Sources.Length,r,AssistMode?assistCandidateCount:Sources.Length,candidateRooms,AssistMode?assistSource:"");}catch{}}
+    async Task PublishStatus(){try{var p=await liveOps.FreshCredentials();if(p==null)return;var r=await Collector.Publish();var state=RoomEnding(sourceRoom)?"idle":PlatformState;await liveOps.Status(p,state,state=="idle"?"":sourceRoom,sourceRoom.Length==0?"":CollectionHealth,AssistMode?ActiveBackgroundSources().Count:Sources.Length,r,AssistMode?assistCandidateCount:Sources.Length,candidateRooms,AssistMode?assistSource:"");}catch{}}
     /// <summary>
     /// Returns a dash for a value that is missing, null, non-numeric, negative, fractional or above
     /// 9007199254740991. Money is stored in cents, so 123456 becomes "¥1,234.56", while a count of
@@ -86,7 +86,7 @@ internal sealed partial class LiveWindow : Form {
     /// Outside assist mode, or for a view with no matching assist account, this returns at once.
     /// Otherwise any active playback for that account is stopped first.
     /// </summary>
-    async Task<bool> CanLeavePlatform(WebView2 view){if(!AssistMode)return true;int source=SourceAssistIndex(view);if(source<0)return true;var accounts=assistAccounts;if(accounts==null||source>=accounts.Length)return true;var current=CurrentAssistVideo(accounts[source]);if(current==null||!current.Active)return true;await token.StopPlayback(current);return true;}
+    async Task<bool> CanLeavePlatform(WebView2 view){if(!AssistMode)return true;int source=SourceAssistIndex(view);if(source<0)return true;var accounts=assistAccounts;if(accounts==null||source>=accounts.Length)return true;var current=CurrentAssistVideo(accounts[source]);if(current==null||!current.Active)return true;await liveOps.StopPlayback(current);return true;}
     /// <summary>
     /// Remembers the last state that was not minimized so RestoreWindow can return to it.
     /// </summary>
@@ -100,7 +100,7 @@ internal sealed partial class LiveWindow : Form {
     /// Asked while closing, after credentials are awaited. The message depends on login state and,
     /// in assist mode, on how many background sources are active; OK stops capture.
     /// </summary>
-    async Task<bool> ConfirmCloseCapture(){var p=await token.FreshCredentials();int active=AssistMode&&p!=null?ActiveBackgroundSources().Count:0;string message=p==null?"当前工具尚未登录，是否关闭采集工具？":active>0?$"后台采集仍在运行；关闭后 {active} 个直播间将暂停采集。确定关闭采集工具？":"确定关闭Beldetro直播采集工具？";if(MessageBox.Show(message,"关闭Beldetro直播采集工具",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)!=DialogResult.OK)return false;captureTimer.Stop();DisposeBackground();return true;}
+    async Task<bool> ConfirmCloseCapture(){var p=await liveOps.FreshCredentials();int active=AssistMode&&p!=null?ActiveBackgroundSources().Count:0;string message=p==null?"当前工具尚未登录，是否关闭采集工具？":active>0?$"后台采集仍在运行；关闭后 {active} 个直播间将暂停采集。确定关闭采集工具？":"确定关闭Beldetro直播采集工具？";if(MessageBox.Show(message,"关闭Beldetro直播采集工具",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)!=DialogResult.OK)return false;captureTimer.Stop();DisposeBackground();return true;}
 /// <summary>
 /// True only when capture is enabled, there is no source room, and at least one fresh console
 /// sample exists with every fresh sample idle. Having no fresh samples means not idle.

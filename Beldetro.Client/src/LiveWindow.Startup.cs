@@ -83,7 +83,7 @@ namespace Beldetro.Client
                     UpdateToken = null;
                     if (show)
                     {
-                        Enabled = true; ShowInTaskbar = true; Opacity = 1; reminder.Visible = true;
+                        Enabled = true; ShowInTaskbar = true; Opacity = 1; trayIcon.Visible = true;
                         Show();
                     }
                     else

@@ -57,8 +57,8 @@ namespace Beldetro.Client
             // WebView2 recommends not running its nested message loop from the
             // native WM_QUERYENDSESSION handler.
             if(closeApproved||e.CloseReason==CloseReason.WindowsShutDown||e.CloseReason==CloseReason.TaskManagerClosing)return;
-            // A plain user close while the reminder is visible only hides the window.
-            if(e.CloseReason==CloseReason.UserClosing&&!exitRequested&&reminder.Visible){e.Cancel=true;Hide();return;}
+            // A plain user close while the tray icon is visible only hides the window.
+            if(e.CloseReason==CloseReason.UserClosing&&!exitRequested&&trayIcon.Visible){e.Cancel=true;Hide();return;}
             // The close is always cancelled first because the checks below await. On success,
             // Close is posted again, and closeApproved lets that second call through at the top.
             e.Cancel=true;
@@ -138,9 +138,9 @@ namespace Beldetro.Client
                 // been unavailable for more than 3 seconds while bound, where MinValue means
                 // comments were never unavailable.
                 bool missingMetric=DateTime.UtcNow-sourceRoomAt>TimeSpan.FromSeconds(20)&&new[]{"cumulative_sales_cents","item_count","online_viewers","new_followers","uv_value_cents","conversion_rate_basis_points","avg_watch_seconds"}.Any(f=>!Available(f));
-                bool codeMissing=Collector.Bound&&commentUnavailableSince!=DateTime.MinValue&&DateTime.UtcNow-commentUnavailableSince>TimeSpan.FromSeconds(3);
+                bool commentsMissing=Collector.Bound&&commentUnavailableSince!=DateTime.MinValue&&DateTime.UtcNow-commentUnavailableSince>TimeSpan.FromSeconds(3);
                 string anchorUrl="https://compass.jinritemai.com/screen/anchor/talent?live_room_id="+room;
-                if(missingMetric||codeMissing)await EnsureCollectionPage(anchorUrl);
+                if(missingMetric||commentsMissing)await EnsureCollectionPage(anchorUrl);
             }catch{collectionHealth="所需采集页未就绪，将自动重试";}finally{openingCollector=false;}
         }
     }

@@ -140,9 +140,9 @@ namespace Beldetro.Client
     if(state!="live"&&state!="idle"&&state!="needs_login"&&state!="unrecognized")throw new System.IO.InvalidDataException();
     var metrics=sample["metrics"] as Dictionary<string,object>;
     if(metrics==null)throw new System.IO.InvalidDataException();
-    bool hiddenMirror=VisibleConsoleMirror(view);
-    if(hiddenMirror)sample=PrepareMirrorComments(view,sample);
-    if(!hiddenMirror)PrepareSample(view,sample);
+    bool mirror=VisibleConsoleMirror(view);
+    if(mirror)sample=PrepareMirrorSample(view,sample);
+    if(!mirror)PrepareSample(view,sample);
     // Metrics are read again because the preparation step may return or modify the sample.
     metrics=sample["metrics"] as Dictionary<string,object>;
     try{await PublishAssist(view,sample);}catch{}
@@ -150,7 +150,7 @@ namespace Beldetro.Client
     LastSample=sample;
     // Mirror views, historical sessions and the control page are shown but never queued for
     // upload.
-    if(!hiddenMirror&&!Historical(sample)&&Convert.ToString(sample["path"])!="/dashboard/live/control")Collector.Enqueue(sample);
+    if(!mirror&&!Historical(sample)&&Convert.ToString(sample["path"])!="/dashboard/live/control")Collector.Enqueue(sample);
     CaptureStatus.Text=Historical(sample)?"已结束 · 历史场次数据":state=="live"?"直播中 · 本机采集":state=="idle"?"当前未开播 / 已结束":state=="needs_login"?"请先登录直播后台":"尚未确认直播状态";
     Sales.Text=FormatMetric(metrics,"cumulative_sales_cents",true);Orders.Text=FormatMetric(metrics,"transaction_count",false);Viewers.Text=FormatMetric(metrics,"online_viewers",false);
     captureHint.Text=Historical(sample)?"本场已结束；历史读数仅供核对，不计入当前直播。":"同场指标自动汇总；已连接的直播间自动上传。";

@@ -63,7 +63,7 @@ namespace Beldetro.Client {
         bool openingCollector;
         readonly HashSet<string> closedScreens = new HashSet<string>();
         readonly HashSet<WebView2> closingPages = new HashSet<WebView2>();
-        readonly NotifyIcon reminder;
+        readonly NotifyIcon trayIcon;
         internal readonly DesktopReminders WorkReminders;
         readonly SplitContainer split;
         readonly Label captureHint, captureTime;
@@ -138,7 +138,7 @@ namespace Beldetro.Client {
         /// <summary>
         /// Talks to the business server for the signed-in account, not for the paired device.
         /// </summary>
-        readonly LiveOps token;
+        readonly LiveOps liveOps;
         /// <summary>
         /// Builds the whole window; the business browser starts on Shown, in WorkspaceLoad. The
         /// business page fills the workspace, the live area holds the platform tabs under the
@@ -173,7 +173,7 @@ namespace Beldetro.Client {
             Business = new ClientWindow(origin, BusinessProfile, isPopup: true);
             Business.TextChanged += delegate { Text = Business.Text; };
             Business.EmbedForLive(split.Panel2);
-            token = new LiveOps(Business);
+            liveOps = new LiveOps(Business);
 
             var tools = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, RenderMode = ToolStripRenderMode.System, BackColor = Color.White, Padding = new Padding(14, 6, 14, 6), Font = Font };
             var product = new ToolStripLabel("B·  博匠") { Font = new Font("Microsoft YaHei UI", 12F, FontStyle.Bold), Margin = new Padding(0, 0, 18, 0) };
@@ -207,12 +207,12 @@ namespace Beldetro.Client {
             WorkReminders = new DesktopReminders(Business, this, ShowWorkspace, RestoreWindow) { StatusChanged = s => noticeStatus.Text = s };
             Updater = new DesktopUpdater(this, updateItem);
 
-            reminder = new NotifyIcon { Icon = Icon, Text = "Beldetro直播采集", Visible = UpdateToken == null, ContextMenuStrip = new ContextMenuStrip() };
-            reminder.ContextMenuStrip.Items.Add("打开", null, delegate { RestoreWindow(); });
-            reminder.ContextMenuStrip.Items.Add("退出", null, delegate { exitRequested = true; Close(); });
-            reminder.DoubleClick += delegate { RestoreWindow(); };
+            trayIcon = new NotifyIcon { Icon = Icon, Text = "Beldetro直播采集", Visible = UpdateToken == null, ContextMenuStrip = new ContextMenuStrip() };
+            trayIcon.ContextMenuStrip.Items.Add("打开", null, delegate { RestoreWindow(); });
+            trayIcon.ContextMenuStrip.Items.Add("退出", null, delegate { exitRequested = true; Close(); });
+            trayIcon.DoubleClick += delegate { RestoreWindow(); };
             // The end-of-live balloon asks staff to check their clock-out.
-            reminder.BalloonTipClicked += async delegate { RestoreWindow(); await Attendance.Open(); };
+            trayIcon.BalloonTipClicked += async delegate { RestoreWindow(); await Attendance.Open(); };
 
             captureTimer = new System.Windows.Forms.Timer { Interval = 5000 }; captureTimer.Tick += async delegate { await Tick(); };
             uploadTimer = new System.Windows.Forms.Timer { Interval = 15000 }; uploadTimer.Tick += async delegate { await UploadPending(); await Refresh(); };
@@ -239,7 +239,7 @@ namespace Beldetro.Client {
             FormClosed += delegate {
                 foreach (var timer in new[] { captureTimer, uploadTimer, commentTimer, accessTimer, maintenanceTimer }) { timer.Stop(); timer.Dispose(); }
                 DisposeBackground(); Updater.Dispose(); WorkReminders.Dispose(); Attendance.Dispose(); Collector.Dispose(); Business.DiscardEmbedded();
-                reminder.Visible = false; reminder.Dispose();
+                trayIcon.Visible = false; trayIcon.Dispose();
             };
             Resize += delegate { SyncPlatformHosts(); };
             SyncPlatformHosts();
@@ -310,7 +310,7 @@ namespace Beldetro.Client {
         void PauseCapture() {
             CaptureEnabled = false; AssistMode = false; captureTimer.Stop(); autoCapture.Text = "开启自动采集";
             foreach (var view in Views.ToArray()) CaptureStop(view);
-            CollectComments(); Collector.Comments.Pause(); ClearCapture("采集已暂停");
+            DeselectCommentPages(); Collector.Comments.Pause(); ClearCapture("采集已暂停");
         }
         /// <summary>
         /// The message is what the status bar shows through Collector.Error.
