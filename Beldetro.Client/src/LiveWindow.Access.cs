@@ -145,13 +145,12 @@ namespace Beldetro.Client
                 // consumes both request flags. It returns an empty string on any other origin. The
                 // result arrives JSON-encoded, which is why the comparisons below include quotes.
                 string raised = await ReadPage(Business.Browser, "(()=>{if(location.origin!==" + json.Serialize(Business.BusinessOrigin) + ")return '';window.__beldetroCanOpenLiveAssistant=" + (phase == "ready" && LiveAllowed ? "true" : "false") + ";const r=window.__beldetroOpenAttendanceRequested?'attendance':window.__beldetroOpenLiveAssistantRequested?'assistant':'';window.__beldetroOpenAttendanceRequested=false;window.__beldetroOpenLiveAssistantRequested=false;return r;})()");
-                string raisedObject = raised;
                 // The flags were already cleared, so requests made while live access is off are
                 // discarded rather than replayed later.
                 if (phase == "ready" && LiveAllowed)
                 {
-                    if (raisedObject == "\"attendance\"") await Attendance.Open();
-                    else if (raisedObject == "\"assistant\"") await ToggleCapture(true);
+                    if (raised == "\"attendance\"") await Attendance.Open();
+                    else if (raised == "\"assistant\"") await ToggleCapture(true);
                 }
                 // For example "ready:True". The file is rewritten only when this pair changes, and
                 // write failures are ignored.
@@ -196,7 +195,7 @@ namespace Beldetro.Client
         /// The exit signal RecoverBrowserPages waits for; it arms a fresh one itself.
         /// </summary>
         void OnPlatformBrowserExited(object sender, CoreWebView2BrowserProcessExitedEventArgs e) { platformExited.TrySetResult(true); }
-        sealed partial class WebPage
+        sealed class WebPage
         {
             public WebView2 view;
             public TabPage tab;

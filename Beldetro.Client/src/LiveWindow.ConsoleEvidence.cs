@@ -388,7 +388,7 @@ namespace Beldetro.Client
             requestedPages.Remove(view); refreshedPages.Remove(view);
             TabPage background; if (backgroundTabs.TryGetValue(view, out background))
             { backgroundTabs.Remove(view); collectorHost.Controls.Remove(view); background.Dispose(); }
-            foreach (TabPage tab in Platforms.TabPages) if ((object)tab.Tag == (object)view)
+            foreach (TabPage tab in Platforms.TabPages) if (tab.Tag == view)
             { Platforms.TabPages.Remove(tab); tab.Dispose(); break; }
             Views.Remove(view); view.Dispose();
         }

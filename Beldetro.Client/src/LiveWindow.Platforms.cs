@@ -101,7 +101,7 @@ namespace Beldetro.Client
             core.Settings.AreBrowserAcceleratorKeysEnabled = false;
             // In the top-level document only, trusted input or change events set
             // __beldetroPreviewDirty, so edits made by the user can be detected later.
-            string startScript = await core.AddScriptToExecuteOnDocumentCreatedAsync("(()=>{if(window!==top)return;window.__beldetroPreviewDirty=false;document.addEventListener('input',e=>{if(e.isTrusted&&e.target.matches('input,textarea,[contenteditable=true]'))window.__beldetroPreviewDirty=true;},true);document.addEventListener('change',e=>{if(e.isTrusted)window.__beldetroPreviewDirty=true;},true)})();");
+            await core.AddScriptToExecuteOnDocumentCreatedAsync("(()=>{if(window!==top)return;window.__beldetroPreviewDirty=false;document.addEventListener('input',e=>{if(e.isTrusted&&e.target.matches('input,textarea,[contenteditable=true]'))window.__beldetroPreviewDirty=true;},true);document.addEventListener('change',e=>{if(e.isTrusted)window.__beldetroPreviewDirty=true;},true)})();");
             core.NavigationStarting += page.OnNavigationStarting;
             core.DocumentTitleChanged += page.OnDocumentTitleChanged;
             core.SourceChanged += async delegate(object sender, CoreWebView2SourceChangedEventArgs e)

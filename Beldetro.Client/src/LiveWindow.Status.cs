@@ -30,7 +30,7 @@ namespace Beldetro.Client
             // Each undisposed view contributes "console" for the live control path, "screen" when
             // ScreenMetrics recognizes its path, or an empty string that is dropped. Distinct
             // keeps one of each, so two screen tabs and one console tab yield two entries.
-            var workspaceViews=Views;var workspaceSources=workspaceViews.Where(v=>!v.IsDisposed).Select(v=>SourcePath(v)=="/dashboard/live/control"?"console":ScreenMetrics.IsScreen(SourcePath(v))?"screen":"").Where(p=>p.Length>0).Distinct().ToArray();
+            var workspaceSources=Views.Where(v=>!v.IsDisposed).Select(v=>SourcePath(v)=="/dashboard/live/control"?"console":ScreenMetrics.IsScreen(SourcePath(v))?"screen":"").Where(p=>p.Length>0).Distinct().ToArray();
             Collector.ReportHealth(CaptureEnabled&&Views.Count>0,collectionHealth,ActiveCommentPath,workspaceSources,PlatformState,ScreenDiagnostic,Updater==null?"":Updater.Phase);
             uploadStatus.Text=Collector.Bound?Collector.Account+" · 待传 "+Collector.Pending+" 条"+(Collector.Error.Length>0?" · "+Collector.Error:(Collector.LastUpload.Length>0?" · 已上传":" · 等待采集")):"直播采集尚未连接 · 点击顶部“连接采集”";
             if(Collector.Bound)uploadStatus.Text+=" · "+refreshStatus+" · "+Collector.Finance.Progress+(Collector.Finance.Pending>0?" · 退款待传 "+Collector.Finance.Pending:"")+(Collector.Finance.Error.Length>0?" · "+Collector.Finance.Error:"");

@@ -255,8 +255,7 @@ namespace Beldetro.Client {
             // WebView2 returns the script's value as JSON text, so a script returning abc yields
             // "abc" with the quotes, and undefined yields null. Callers must decode the text, for
             // example with json.
-            string result = await scripts.Read(view, () => view.CoreWebView2.ExecuteScriptAsync(script), 10000);
-            return result;
+            return await scripts.Read(view, () => view.CoreWebView2.ExecuteScriptAsync(script), 10000);
         }
         /// <summary>
         /// A call that arrives during a running upload returns a finished task without uploading
