@@ -177,7 +177,7 @@ namespace Beldetro.Client
                 // it is sent as empty and comments.ready is false.
                 string source = CommentOutbox.Source(commentPath) ? commentPath : "";
                 string commentMode = Comments.Mode == "active" || Comments.Mode == "standby" ? Comments.Mode : "";
-                await Post("heartbeat", new { version = "0.4.28", enabled, helper_connected = true, update_phase = updatePhase ?? "", last_upload = LastUpload, pages, refresh_minutes = 10,
+                await Post("heartbeat", new { version = Policy.Version, enabled, helper_connected = true, update_phase = updatePhase ?? "", last_upload = LastUpload, pages, refresh_minutes = 10,
                     desktop = new { health = Short(health, 240), platform_state = platformState, screen_read = Short(screenRead, 2000), comments = new { ready = enabled && source.Length > 0, source_path = source, pending = Comments.Pending, error = Short(Comments.Error, 240), last_upload = Comments.LastUpload, mode = commentMode } } }, Convert.ToString(config["token"]));
             } catch { } finally { reportingHealth = false; }
         }
@@ -190,13 +190,13 @@ namespace Beldetro.Client
         internal void Diagnostics(object sources, string health, string commentSource) {
             // Rewrites health.json atomically with a snapshot of the session, comment and finance
             // state; any error while writing is ignored.
-            try { Atomic(Path.Combine(root, "health.json"), Encoding.UTF8.GetBytes(json.Serialize(new { at = DateTime.UtcNow.ToString("o"), version = "0.4.28", account = Account, bound = Bound, sources, health, commentSource, pending = Pending, error = Error, receipt = Receipt, commentPending = Comments.Pending, commentError = Comments.Error, commentUploadAt = Comments.LastUpload, commentMode = Comments.Mode, financePending = Finance.Pending, financeError = Finance.Error, financeProgress = Finance.Progress, financeUploadAt = Finance.LastUpload, financeNext = Finance.NextCycle.ToString("o"), refreshMinutes = 10 }))); } catch { }
+            try { Atomic(Path.Combine(root, "health.json"), Encoding.UTF8.GetBytes(json.Serialize(new { at = DateTime.UtcNow.ToString("o"), version = Policy.Version, account = Account, bound = Bound, sources, health, commentSource, pending = Pending, error = Error, receipt = Receipt, commentPending = Comments.Pending, commentError = Comments.Error, commentUploadAt = Comments.LastUpload, commentMode = Comments.Mode, financePending = Finance.Pending, financeError = Finance.Error, financeProgress = Finance.Progress, financeUploadAt = Finance.LastUpload, financeNext = Finance.NextCycle.ToString("o"), refreshMinutes = 10 }))); } catch { }
         }
         /// <summary>
         /// Builds the status object for the UI. Reading Pending here lists the sample directory
         /// each time.
         /// </summary>
-        internal object Status(bool enabled, bool background) { return new { ok = true, desktop = true, version = "0.4.28", device_id = Bound ? config["device_id"] : (object)null, account_name = Account, pending = Pending, enabled, background, error = Error, lastUpload = LastUpload, receipt = Receipt, bySource = BySource, commentPending = Comments.Pending, commentError = Comments.Error, commentUploadAt = Comments.LastUpload, commentMode = Comments.Mode }; }
+        internal object Status(bool enabled, bool background) { return new { ok = true, desktop = true, version = Policy.Version, device_id = Bound ? config["device_id"] : (object)null, account_name = Account, pending = Pending, enabled, background, error = Error, lastUpload = LastUpload, receipt = Receipt, bySource = BySource, commentPending = Comments.Pending, commentError = Comments.Error, commentUploadAt = Comments.LastUpload, commentMode = Comments.Mode }; }
         /// <summary>
         /// Disposes only the three HTTP clients.
         /// </summary>

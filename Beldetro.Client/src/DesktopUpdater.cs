@@ -53,7 +53,7 @@ namespace Beldetro.Client {
             timer.Tick += async delegate { await Tick(); }; menu.Click += async delegate { if (pending != null) await owner.UpdateNow(); else await Check(true); };
             // Only an installed copy starts the timer; otherwise the menu shows a notice and no
             // automatic checks run.
-            if (UpdateProtocol.IsInstalled()) { timer.Start(); UpdatePaths.Log("auto_update_enabled", "0.4.28"); } else menu.Text = "软件更新：请使用安装版";
+            if (UpdateProtocol.IsInstalled()) { timer.Start(); UpdatePaths.Log("auto_update_enabled", Policy.Version); } else menu.Text = "软件更新：请使用安装版";
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace Beldetro.Client {
                 // five-minute delay is set here only after verification succeeds; failures reach
                 // the catch, which sets the same delay.
                 DesktopRelease remote = UpdateProtocol.Verify(release, Convert.FromBase64String(System.Text.Encoding.UTF8.GetString(signature).Trim())); nextCheck = DateTime.UtcNow.AddMinutes(5);
-                if (!UpdateProtocol.Newer(remote.version, "0.4.28")) { Phase = "current"; menu.Text = "当前版本 0.4.28 · 已是最新"; UpdatePaths.Log("up_to_date", "0.4.28"); return; }
+                if (!UpdateProtocol.Newer(remote.version, Policy.Version)) { Phase = "current"; menu.Text = "当前版本 0.4.28 · 已是最新"; UpdatePaths.Log("up_to_date", Policy.Version); return; }
                 if (UpdatePaths.IsFailed(remote.version)) { Phase = "failed"; menu.Text = "软件更新已暂缓，继续使用当前版本"; return; }
                 string folder = UpdatePaths.ReleaseFolder(remote.version); Directory.CreateDirectory(folder); string setup = Path.Combine(folder, "setup.exe");
                 // A setup.exe already in the folder that passes CheckFile is reused. Any
@@ -98,7 +98,7 @@ namespace Beldetro.Client {
                 // Stores the verified manifest and signature in the folder that Prepare later
                 // passes to ReadRelease.
                 UpdatePaths.AtomicWrite(Path.Combine(folder, "release.json"), System.Text.Encoding.UTF8.GetString(release)); UpdatePaths.AtomicWrite(Path.Combine(folder, "release.sig"), System.Text.Encoding.UTF8.GetString(signature)); pending = remote; ShowPending(); UpdatePaths.Log("waiting_for_idle", remote.version);
-            } catch (Exception error) { nextCheck = DateTime.UtcNow.AddMinutes(5); if (pending == null) { Phase = "failed"; menu.Text = "版本 0.4.28 · 检查更新失败，点击重试"; } else ShowPending(); UpdatePaths.Log("check_retry_" + error.GetType().Name, "0.4.28"); } finally { checking = false; }
+            } catch (Exception error) { nextCheck = DateTime.UtcNow.AddMinutes(5); if (pending == null) { Phase = "failed"; menu.Text = "版本 0.4.28 · 检查更新失败，点击重试"; } else ShowPending(); UpdatePaths.Log("check_retry_" + error.GetType().Name, Policy.Version); } finally { checking = false; }
         }
         internal string PendingVersion { get { return pending == null ? null : pending.version; } }
         private void ShowPending() { Phase = "waiting_pages"; menu.Text = "0.4.28 → " + pending.version + " · 已下载，更新并重启…"; menu.ToolTipText = "确认未开播、内容已保存、评论已传完且电脑空闲5分钟后自动更新。页面可以保留打开；直播或状态不明时不自动重启。也可点击立即更新。"; }
@@ -125,7 +125,7 @@ namespace Beldetro.Client {
                 // setup.exe stays open with read-only sharing while it is checked and launched, so
                 // nothing can write or replace it in between. The ticket records this process's id
                 // and start time, both versions, and the restart flag.
-                using (FileStream check = new FileStream(setup, FileMode.Open, FileAccess.Read, FileShare.Read)) { UpdateProtocol.CheckFile(release, setup); using (Process current = Process.GetCurrentProcess()) UpdatePaths.AtomicWrite(UpdatePaths.TicketFile(token,".json"), UpdatePaths.Json.Serialize(new UpdateTicket{token=token,parent=current.Id,parentStart=current.StartTime.ToUniversalTime().Ticks,from="0.4.28",version=release.version,restart=restart,created=DateTime.UtcNow.Ticks})); using (Process helper = UpdateProtocol.Launch(setup, "/auto " + token)) {
+                using (FileStream check = new FileStream(setup, FileMode.Open, FileAccess.Read, FileShare.Read)) { UpdateProtocol.CheckFile(release, setup); using (Process current = Process.GetCurrentProcess()) UpdatePaths.AtomicWrite(UpdatePaths.TicketFile(token,".json"), UpdatePaths.Json.Serialize(new UpdateTicket{token=token,parent=current.Id,parentStart=current.StartTime.ToUniversalTime().Ticks,from=Policy.Version,version=release.version,restart=restart,created=DateTime.UtcNow.Ticks})); using (Process helper = UpdateProtocol.Launch(setup, "/auto " + token)) {
                     // Success means the ".prepared" ticket file appears. If the installer exits,
                     // the updater is disposed, or 20 seconds pass, control falls through to
                     // CancelHandoff.

@@ -40,7 +40,7 @@ namespace Beldetro.Client
             using (var request = new HttpRequestMessage(HttpMethod.Post, business.BusinessOrigin + "/api/room-collector/status"))
             {
                 request.Headers.Add("Cookie", "live_attr_session=" + cookie); request.Headers.Add("X-Workspace-Module", "live");
-                request.Content = new StringContent(json.Serialize(new { state, room_id = room, health, active_sources = activeSources, receipt, candidate_count = candidates, candidate_rooms = candidateRooms, assist_source = assistSource, version = "0.4.28" }), Encoding.UTF8, "application/json");
+                request.Content = new StringContent(json.Serialize(new { state, room_id = room, health, active_sources = activeSources, receipt, candidate_count = candidates, candidate_rooms = candidateRooms, assist_source = assistSource, version = Policy.Version }), Encoding.UTF8, "application/json");
                 using (var response = await http.SendAsync(request)) response.EnsureSuccessStatusCode();
             }
         }

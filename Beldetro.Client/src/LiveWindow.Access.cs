@@ -158,7 +158,7 @@ namespace Beldetro.Client
                 if (proofValue != lastAccessProof)
                 {
                     lastAccessProof = proofValue;
-                    try { File.WriteAllText(Path.Combine(Path.GetDirectoryName(BusinessProfile), "desktop-access-status.json"), json.Serialize(new { version = "0.4.28", phase = phase, live_enabled = LiveAllowed, at = DateTime.UtcNow.ToString("o") })); } catch { }
+                    try { File.WriteAllText(Path.Combine(Path.GetDirectoryName(BusinessProfile), "desktop-access-status.json"), json.Serialize(new { version = Policy.Version, phase = phase, live_enabled = LiveAllowed, at = DateTime.UtcNow.ToString("o") })); } catch { }
                 }
             }
             catch (Exception error)
