@@ -18,7 +18,7 @@ namespace Beldetro.Tests;
 using Map = Dictionary<string, object>;
 
 /// <summary>
-/// One test per job of the workbench (B) and the live window (C), each run as a user would: through
+/// One test per job of the workbench and the live window, each run as a user would: through
 /// the real window, the stand-in browser and the stand-in servers of one shared Desk. They run in
 /// the order written; each reaches the state it needs through Desk's idempotent steps.
 /// </summary>
@@ -33,7 +33,7 @@ public class JobTests
     static IEnumerable<Map> List(object o) => ((IEnumerable)o).Cast<Map>();
 
     [Fact]
-    public void B01_WorkbenchOpensAndTheTitleAndStatusFollowThePage()
+    public void WorkbenchOpensAndTheTitleAndStatusFollowThePage()
     {
         d.GoTo("/departments.html");
         Until(() => d.Ui(() => W.Text) == "登录 · 云木工作台 · 电脑版", 20, "the login page's title");
@@ -43,7 +43,7 @@ public class JobTests
     }
 
     [Fact]
-    public void B04_APopupSharesTheSignedInSession()
+    public void APopupSharesTheSignedInSession()
     {
         var popup = d.Popup();
         Assert.EndsWith("/production-accounts.html", d.Source(popup.Browser));
@@ -51,7 +51,7 @@ public class JobTests
     }
 
     [Fact]
-    public void B02_BackHomeRefreshAndZoomWithTheUnsavedInputPrompt()
+    public void BackHomeRefreshAndZoomWithTheUnsavedInputPrompt()
     {
         var popup = d.Popup(); var v = popup.Browser;
         d.Click(v, "#body a");
@@ -83,7 +83,7 @@ public class JobTests
     }
 
     [Fact]
-    public void B10_TheAboutBoxNamesTheProductAndVersion()
+    public void TheAboutBoxNamesTheProductAndVersion()
     {
         var popup = d.Popup();
         d.Press("关于 / 更新说明", popup);
@@ -94,7 +94,7 @@ public class JobTests
     }
 
     [Fact]
-    public void B08_ClosingAPageWithUnsavedInputAsksFirst()
+    public void ClosingAPageWithUnsavedInputAsksFirst()
     {
         var popup = d.Popup(); var v = popup.Browser;
         if (!d.Source(v).EndsWith("/departments.html")) { d.Press("工作台", popup); Until(() => d.Source(v).EndsWith("/departments.html") && d.Ready(v) && d.Has(v, "#note"), 20, "home"); }
@@ -110,7 +110,7 @@ public class JobTests
     }
 
     [Fact]
-    public void B03_OnlyBusinessPagesOpenAndExternalLinksAskFirst()
+    public void OnlyBusinessPagesOpenAndExternalLinksAskFirst()
     {
         d.Boss(); d.GoTo("/departments.html");
         Until(() => d.Has(d.Page, "a[href='https://example.com/']"), 20, "the home page");
@@ -125,7 +125,7 @@ public class JobTests
     }
 
     [Fact]
-    public void B05_ADownloadIsSavedWhereTheSaveDialogSays()
+    public void ADownloadIsSavedWhereTheSaveDialogSays()
     {
         d.Boss(); d.GoTo("/departments.html");
         Until(() => d.Has(d.Page, "a[href='/export/todo.csv']"), 20, "the export link");
@@ -147,7 +147,7 @@ public class JobTests
     }
 
     [Fact]
-    public void B06_PrintingWritesAPdfToTheDownloadsFolder()
+    public void PrintingWritesAPdfToTheDownloadsFolder()
     {
         d.Boss(); d.GoTo("/departments.html");
         Until(() => d.Ui(() => W.Text) == "部门工作台 · 王总 · 电脑版", 20, "the home page");
@@ -161,7 +161,7 @@ public class JobTests
     }
 
     [Fact]
-    public void B07_ANewBusinessReleaseShowsTheUpdateButtonUntilThePageReloads()
+    public void ANewBusinessReleaseShowsTheUpdateButtonUntilThePageReloads()
     {
         d.Boss(); d.GoTo("/departments.html");
         var button = W.Business.UpdateButton;
@@ -175,7 +175,7 @@ public class JobTests
     }
 
     [Fact]
-    public void B09_AFailedLoadShowsTheFailurePanelAndRetryLoadsThePage()
+    public void AFailedLoadShowsTheFailurePanelAndRetryLoadsThePage()
     {
         // The server refuses the page (401) while the signed-in user is missing from its data file,
         // and serves it again once the user is back: 重新连接 must load it then.
@@ -197,14 +197,14 @@ public class JobTests
     }
 
     [Fact]
-    public void B11_ASingleDepartmentUserLandsOnTheirPage()
+    public void ASingleDepartmentUserLandsOnTheirPage()
     {
         d.SignIn("zhoujun", "prod123", "8");
         Until(() => d.Source() == d.Origin + "/production-accounts.html" && d.Ready() && d.Text(d.Page, "#body").Contains("请先修改生产密码"), 20, "the production accounts page");
     }
 
     [Fact]
-    public void C01_LiveAccessFollowsTheBusinessSignInAndThePageRequests()
+    public void LiveAccessFollowsTheBusinessSignInAndThePageRequests()
     {
         Map Access() { try { return Parse(File.ReadAllText(Workspace("desktop-access-status.json"))); } catch { return new Map(); } }
         bool Live() => d.Ui(() => d.Item("打开百应").Visible);
@@ -222,7 +222,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C02_PairingWithACodeStoresTheDeviceAndStartsCapture()
+    public void PairingWithACodeStoresTheDeviceAndStartsCapture()
     {
         d.Linqing();
         Assert.False(d.Bound);
@@ -242,7 +242,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C03_ConsoleTabsOpenSwitchCloseUpToEightAndStayOnThePlatform()
+    public void ConsoleTabsOpenSwitchCloseUpToEightAndStayOnThePlatform()
     {
         d.Platform();
         var console = d.Current;
@@ -273,7 +273,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C04_CaptureFillsTheFiguresAndUploadsSamples()
+    public void CaptureFillsTheFiguresAndUploadsSamples()
     {
         d.Platform();
         Until(() => d.Ui(() => W.Sales.Text + " " + W.Orders.Text + " " + W.Viewers.Text) == "¥12,864.50 87 1,342", 30, "the live figures");
@@ -282,7 +282,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C05_ScreenPagesOfTheRoomStayOpenInTheBackgroundAndAreTakenBack()
+    public void ScreenPagesOfTheRoomStayOpenInTheBackgroundAndAreTakenBack()
     {
         d.Platform();
         string target = "https://compass.jinritemai.com/screen/live/talent?live_room_id=" + Room;
@@ -296,7 +296,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C07_CommentsAreCapturedUploadedAndAcknowledged()
+    public void CommentsAreCapturedUploadedAndAcknowledged()
     {
         d.Platform();
         string text = "评论 " + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -306,7 +306,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C09_HeartbeatHealthFileAndTheStatusOnTheBusinessPage()
+    public void HeartbeatHealthFileAndTheStatusOnTheBusinessPage()
     {
         d.Platform();
         int beats = d.Records("heartbeat").Count;
@@ -318,7 +318,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C10_LiveStatusIsPublishedToTheBusinessServer()
+    public void LiveStatusIsPublishedToTheBusinessServer()
     {
         d.Platform();
         int before = d.Records("status").Count;
@@ -327,7 +327,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C11_TheAssistantExplainsTheProductsInTurn()
+    public void TheAssistantExplainsTheProductsInTurn()
     {
         d.Platform();
         var console = d.Current;
@@ -343,7 +343,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C13_TheAttendanceCardOpensMovesRemembersAndCollapses()
+    public void TheAttendanceCardOpensMovesRemembersAndCollapses()
     {
         d.Linqing();
         var card = W.Attendance;
@@ -367,7 +367,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C14_ToDoRemindersPopUpOpenTheItemPauseResumeAndTest()
+    public void ToDoRemindersPopUpOpenTheItemPauseResumeAndTest()
     {
         d.Linqing();
         string Notice() => d.Ui(() => F<ToolStripStatusLabel>(W, "noticeStatus").Text);
@@ -392,7 +392,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C08_RefundsAndAdCostsOfEndedRoomsAreBackfilled()
+    public void RefundsAndAdCostsOfEndedRoomsAreBackfilled()
     {
         d.Platform();
         d.Ui(() => W.Collector.Finance.Schedule(DateTime.UtcNow));
@@ -404,7 +404,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C06_TheEndOfTheLiveRoomIsDetectedAndReminded()
+    public void TheEndOfTheLiveRoomIsDetectedAndReminded()
     {
         d.Platform();
         int mark = d.Mark();
@@ -413,7 +413,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C12_AfterAPageOrTheBrowserCrashesThePagesComeBack()
+    public void AfterAPageOrTheBrowserCrashesThePagesComeBack()
     {
         d.Platform();
         var console = d.Current;
@@ -433,7 +433,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C15_OnlyTheInstalledCopyChecksForUpdates()
+    public void OnlyTheInstalledCopyChecksForUpdates()
     {
         Assert.NotNull(d.Item("软件更新：请使用安装版"));
         string log = Path.Combine(d.Root, "inst", "Beldetro", "Workspace", "Updates", "status.json");
@@ -442,7 +442,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C16_DuringAHandoffTheNewWindowWaitsForTheTicket()
+    public void DuringAHandoffTheNewWindowWaitsForTheTicket()
     {
         string saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME"), data = Path.Combine(d.Root, "handoff");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
@@ -465,7 +465,7 @@ public class JobTests
     }
 
     [Fact]
-    public void C17_CloseHidesToTheTrayAndExitAsksBeforeClosing()
+    public void CloseHidesToTheTrayAndExitAsksBeforeClosing()
     {
         d.Paired();
         d.Later(() => W.Close());
@@ -506,7 +506,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L1_StartsTheActiveVersion()
+    public void StartsTheActiveVersion()
     {
         Install("0.4.28"); Install("0.4.27");
         using (var p = Launch("0.4.28", "0.4.27"))
@@ -518,14 +518,14 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L2_FallsBackToThePreviousVersion()
+    public void FallsBackToThePreviousVersion()
     {
         Install("0.4.27");
         using (Launch("0.4.28", "0.4.27")) Until(() => Started("0.4.27"), 30, "the previous version");
     }
 
     [Fact]
-    public void L3_ShowsTheRepairNoticeWhenNoVersionCanStart()
+    public void ShowsTheRepairNoticeWhenNoVersionCanStart()
     {
         using (var p = Launch("0.4.28", ""))
             try { Thread.Sleep(4000); Assert.False(p.HasExited, "the launcher should stay up showing its notice"); }
