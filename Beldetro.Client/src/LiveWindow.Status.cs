@@ -1,11 +1,11 @@
 /*
  * Keeps the live-collection status bar current, decides whether the window may close, and keeps a
- * capped set of embedded pages pointed at the pages that collect room metrics. Refresh reads the
- * collector's state into the status text and pushes a status object into the business page's
- * script context. SyncCollectionPages and RememberSourceRoom open the console and screen pages and
- * record each new view's URL in sourceTargets, which RestoreCollectionTarget later uses to
- * navigate a view back. The closing handler cancels the first close, runs the leave checks
- * asynchronously, then closes again with closeApproved set.
+ * capped set of embedded pages pointed at the pages that collect room metrics.
+ * ReportCollectionStatus reads the collector's state into the status text and pushes a status
+ * object into the business page's script context. SyncCollectionPages and RememberSourceRoom
+ * open the console and screen pages and record each new view's URL in sourceTargets, which
+ * RestoreCollectionTarget later uses to navigate a view back. The closing handler cancels the
+ * first close, runs the leave checks asynchronously, then closes again with closeApproved set.
  */
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ namespace Beldetro.Client
 {
     internal sealed partial class LiveWindow:Form
     {
-        new async Task Refresh()
+        async Task ReportCollectionStatus()
         {
             // When live collection is not allowed, the status bar is hidden and nothing below
             // runs.

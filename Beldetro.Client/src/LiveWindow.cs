@@ -215,7 +215,7 @@ namespace Beldetro.Client {
             trayIcon.BalloonTipClicked += async delegate { RestoreWindow(); await Attendance.Open(); };
 
             captureTimer = new System.Windows.Forms.Timer { Interval = 5000 }; captureTimer.Tick += async delegate { await Tick(); };
-            uploadTimer = new System.Windows.Forms.Timer { Interval = 15000 }; uploadTimer.Tick += async delegate { await UploadPending(); await Refresh(); };
+            uploadTimer = new System.Windows.Forms.Timer { Interval = 15000 }; uploadTimer.Tick += async delegate { await UploadPending(); await ReportCollectionStatus(); };
             // Faster than CommentOutbox's 4-second readiness window, so the snapshot stays fresh.
             commentTimer = new System.Windows.Forms.Timer { Interval = 3000 }; commentTimer.Tick += async delegate { await PollBackgroundComments(DateTime.UtcNow); };
             accessTimer = new System.Windows.Forms.Timer { Interval = 5000 }; accessTimer.Tick += async delegate { await RefreshAccess(); };
