@@ -25,7 +25,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace Beldetro.Client
 {
-    internal sealed partial class LiveWindow : System.Windows.Forms.Form
+    internal sealed partial class LiveWindow : Form
     {
         /// <summary>
         /// Sets collectionHealth to a one-line summary, and the first matching case wins: paused
@@ -88,7 +88,7 @@ namespace Beldetro.Client
         /// ApplyConsoleIdentity, because only then is room_id the official one.
         /// </summary>
         private Dictionary<string, object> PrepareMirrorSample(
-            Microsoft.Web.WebView2.WinForms.WebView2 view,
+            WebView2 view,
             Dictionary<string, object> data)
         {
             var result = new Dictionary<string, object>(data);
@@ -153,7 +153,7 @@ namespace Beldetro.Client
         /// its age falls in the range from zero up to 30 seconds. A timestamp in the future gives a
         /// negative age and counts as stale.
         /// </summary>
-        private bool FreshConsole(Microsoft.Web.WebView2.WinForms.WebView2 view, Dictionary<string, object> data)
+        private bool FreshConsole(WebView2 view, Dictionary<string, object> data)
         { var age = DateTime.UtcNow - (DateTime)data["at"]; return !view.IsDisposed && Views.Contains(view) &&
               SourcePath(view) == "/dashboard/live/control" && age >= TimeSpan.Zero && age < TimeSpan.FromSeconds(30); }
         /// <summary>
@@ -178,7 +178,7 @@ namespace Beldetro.Client
         /// observed within the last 45 seconds and is not flagged empty. Otherwise the page's own
         /// room_id and started_at are discarded.
         /// </summary>
-        private void ApplyConsoleIdentity(Microsoft.Web.WebView2.WinForms.WebView2 view, Dictionary<string, object> data)
+        private void ApplyConsoleIdentity(WebView2 view, Dictionary<string, object> data)
         {
             var raw = Convert.ToString(data["state"]);
             // A login-required sample drops every record of official identity for the view.
@@ -218,7 +218,7 @@ namespace Beldetro.Client
         /// Turns successive samples from one view into end evidence. A missing or stale previous
         /// sample resets the idle tracking first, so old evidence never pairs with a new sample.
         /// </summary>
-        private void ObserveConsoleState(Microsoft.Web.WebView2.WinForms.WebView2 view, Dictionary<string, object> data)
+        private void ObserveConsoleState(WebView2 view, Dictionary<string, object> data)
         {
             Dictionary<string, object> oldData;
             if (!consoleSamples.TryGetValue(view, out oldData) || !FreshConsole(view, oldData))
@@ -245,7 +245,7 @@ namespace Beldetro.Client
         /// <summary>
         /// Forgets every per-view console record but leaves the view itself and its tabs in place.
         /// </summary>
-        private void ClearConsoleEvidence(Microsoft.Web.WebView2.WinForms.WebView2 view)
+        private void ClearConsoleEvidence(WebView2 view)
         {
             officialRooms.Remove(view); officialRoomObserved.Remove(view);
             emptyOfficialRooms.Remove(view); emptyOfficialSince.Remove(view);
@@ -268,7 +268,7 @@ namespace Beldetro.Client
         /// sample whose at is not later than the last queued one is skipped, so calling again with
         /// the same sample does nothing.
         /// </summary>
-        private void QueueMirrorStatus(Microsoft.Web.WebView2.WinForms.WebView2 view, Dictionary<string, object> data)
+        private void QueueMirrorStatus(WebView2 view, Dictionary<string, object> data)
         {
             if (Convert.ToString(data["state"]) == "live" && RoomEnding(Convert.ToString(data["room_id"]))) return;
             var observedAt = (DateTime)data["at"];
@@ -311,7 +311,7 @@ namespace Beldetro.Client
         /// non-historical sample and a valid room id. Each bound room is also added to the view's
         /// known-room set, which this method never shrinks.
         /// </summary>
-        private void TrackCommentRoom(Microsoft.Web.WebView2.WinForms.WebView2 view, Dictionary<string, object> data)
+        private void TrackCommentRoom(WebView2 view, Dictionary<string, object> data)
         {
             var room = Convert.ToString(data["room_id"]); var path = Convert.ToString(data["path"]);
             if (CommentOutbox.Source(path) && Convert.ToString(data["state"]) == "live" &&
@@ -348,7 +348,7 @@ namespace Beldetro.Client
         /// True only for a control-path page that is shown as a tab rather than hosted as a
         /// background page, while a console page exists.
         /// </summary>
-        private bool VisibleConsoleMirror(Microsoft.Web.WebView2.WinForms.WebView2 view)
+        private bool VisibleConsoleMirror(WebView2 view)
         {
             return SourcePath(view) == "/dashboard/live/control" && !backgroundTabs.ContainsKey(view) &&
                    ConsolePage() != null;
@@ -370,7 +370,7 @@ namespace Beldetro.Client
         /// dropped along with the page's scripts and evidence. When this is the current view, epoch
         /// advances and capture is cleared.
         /// </summary>
-        private void InvalidatePage(Microsoft.Web.WebView2.WinForms.WebView2 view)
+        private void InvalidatePage(WebView2 view)
         {
             var oldPath = SourcePath(view); scripts.Forget(view); ClearConsoleEvidence(view);
             screenMetrics.Remove(view); commentRooms.Remove(view); commentKnownRooms.Remove(view);
@@ -382,7 +382,7 @@ namespace Beldetro.Client
         /// platform tab. The view is disposed only after it leaves Views. A platform tab is matched
         /// by reference to its Tag.
         /// </summary>
-        private void RemoveBrokenPage(Microsoft.Web.WebView2.WinForms.WebView2 view)
+        private void RemoveBrokenPage(WebView2 view)
         {
             InvalidatePage(view); sourceTargets.Remove(view); loginRequired.Remove(view);
             requestedPages.Remove(view); refreshedPages.Remove(view);
